@@ -70,7 +70,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
         /// exceptions still propagate. With asList true, a collection is written as separate
         /// objects.
         /// </summary>
-        protected void Write<T>(Func<T> expr, bool asList)
+        protected void Write<T>(Func<T> expr, bool asList = false)
         {
             try
             {

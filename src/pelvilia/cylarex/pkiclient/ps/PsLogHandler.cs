@@ -46,23 +46,23 @@ namespace pelvilia.cylarex.pkiclient.ps
         public void Trace(object msg, params object[] pms)
         {
             if (Level > pkilib.common.LogLevel.trace) return;
-            cmdlet.WriteVerbose(string.Format(GetObjStr(msg), pms));
+            Emit(c => c.WriteVerbose(string.Format(GetObjStr(msg), pms)));
         }
         public void Debug(object msg, params object[] pms)
         {
             if (Level > pkilib.common.LogLevel.debug) return;
-            cmdlet.WriteVerbose(string.Format(GetObjStr(msg), pms));
+            Emit(c => c.WriteVerbose(string.Format(GetObjStr(msg), pms)));
         }
         public void Info(object msg, params object[] pms)
         {
             if (Level > pkilib.common.LogLevel.info) return;
             // Information records need a source string; this one is fixed for every message.
-            cmdlet.WriteInformation(new InformationRecord(string.Format(GetObjStr(msg), pms), "yeah"));
+            Emit(c => c.WriteInformation(new InformationRecord(string.Format(GetObjStr(msg), pms), "yeah")));
         }
         public void Warn(object msg, params object[] pms)
         {
             if (Level > pkilib.common.LogLevel.warn) return;
-            cmdlet.WriteWarning(string.Format(GetObjStr(msg), pms));
+            Emit(c => c.WriteWarning(string.Format(GetObjStr(msg), pms)));
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace pelvilia.cylarex.pkiclient.ps
         /// </summary>
         public void Err(object msg, params object[] pms)
         {
-            cmdlet.WriteError(new ErrorRecord(new Exception(string.Format(GetObjStr(msg), pms)), "0", ErrorCategory.NotSpecified, null));
+            Emit(c => c.WriteError(new ErrorRecord(new Exception(string.Format(GetObjStr(msg), pms)), "0", ErrorCategory.NotSpecified, null)));
         }
 
         /// <summary>
@@ -166,6 +166,55 @@ namespace pelvilia.cylarex.pkiclient.ps
                 e = e.InnerException;
                 Blank();
             }
+        }
+
+        private const string ComNotInstalledMsg = "The CA administration COM objects (certadm) are not installed on this machine.";
+
+        public void ErrComNotInstalled()
+        {
+            Err(ComNotInstalledMsg);
+        }
+
+        public void ErrComNotInstalledTerminate()
+        {
+            ErrTerminate(ComNotInstalledMsg);
+        }
+
+        private readonly System.Collections.Generic.List<Action<Cmdlet>> buffer = new System.Collections.Generic.List<Action<Cmdlet>>();
+        private bool buffering;
+
+        /// <summary>
+        /// While buffering, messages (which may come from threads other than the pipeline's, where
+        /// the cmdlet must not write) are held and written in order on StopBuffering.
+        /// </summary>
+        public void StartBuffering()
+        {
+            lock (buffer) buffering = true;
+        }
+
+        public void StopBuffering()
+        {
+            Action<Cmdlet>[] held;
+            lock (buffer)
+            {
+                buffering = false;
+                held = buffer.ToArray();
+                buffer.Clear();
+            }
+            foreach (var a in held) a(cmdlet);
+        }
+
+        private void Emit(Action<Cmdlet> write)
+        {
+            lock (buffer)
+            {
+                if (buffering)
+                {
+                    buffer.Add(write);
+                    return;
+                }
+            }
+            write(cmdlet);
         }
 
         /// <summary>

@@ -1,0 +1,10 @@
+namespace pelvilia.cylarex.pkilib
+{
+    /// <summary>
+    /// A certificate request as the cmdlets output it.
+    /// </summary>
+    public interface ICertificateRequest
+    {
+        string Subject { get; set; }
+    }
+}
