@@ -67,6 +67,8 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             ParameterSetName = rqset)]
         public uint Timeout { get; set; } = 5000;
 
+        [Parameter(Mandatory = false, HelpMessage = "Include named pipes", ParameterSetName = rqset)]
+        [Parameter(Mandatory = false, HelpMessage = "Include named pipes", ParameterSetName = dpset)]
         public SwitchParameter IncludeNamedPipes { get; set; }
         bool _inclNp { get { return IncludeNamedPipes.IsPresent && IncludeNamedPipes; } }
 
