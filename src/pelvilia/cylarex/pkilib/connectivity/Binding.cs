@@ -16,7 +16,7 @@ namespace pelvilia.cylarex.pkilib.connectivity
         /// <summary>The pipe name of an "np" binding.</summary>
         public string PipeName { get; set; }
 
-        public override string ToString() => $"{Protocol}/{PipeName ?? Port.ToString()} ({Name})";
+        public override string ToString() => $"{Protocol}/{PipeName ?? Port.ToString()}" + (Name == null ? "" : $" ({Name})");
     }
 
     /// <summary>A service endpoint reachable through one or more bindings.</summary>
