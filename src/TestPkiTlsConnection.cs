@@ -41,9 +41,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                 NetClient.SecurityOptions options = cli.Connect();
                 if (!string.IsNullOrWhiteSpace(CertFilePath))
                 {
-                    // OpenWrite does not truncate, so a shorter certificate over an older, larger
-                    // file leaves stale bytes at the end.
-                    FileStream fs = File.OpenWrite(CertFilePath);
+                    using FileStream fs = File.Create(CertFilePath);
                     Dbg.log.Trace("File " + CertFilePath + " opened");
                     if (options.ServerCerts != null && options.ServerCerts.Count() > 0)
                     {
@@ -54,9 +52,6 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                         {
                             byte[] cert_data = s_cert.XCertificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert);
                             fs.Write(cert_data, 0, cert_data.Length);
-                            // The stream is closed only in this branch; with no certificate or no
-                            // XCertificate it stays open.
-                            fs.Close();
                         }
                     }
                 }

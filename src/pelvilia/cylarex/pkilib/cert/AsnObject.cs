@@ -1,14 +1,89 @@
 using System;
+using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Linq;
+using System.Numerics;
+using System.Text;
 
 namespace pelvilia.cylarex.pkilib.cert
 {
     /// <summary>A BER/DER node and its children.</summary>
     public class AsnObject
     {
+        const AsnEncodingRules R = AsnEncodingRules.BER;
+        static readonly string[] Names = ",BOOLEAN,INTEGER,BIT STRING,OCTET STRING,NULL,OBJECT IDENTIFIER,,,,ENUMERATED,,UTF8String,,,,SEQUENCE,SET,NumericString,PrintableString,T61String,,IA5String,UTCTime,GeneralizedTime,,VisibleString,,,,BMPString".Split(',');
+
+        public TagClass Class { get; private set; }
+        public int TagNumber { get; private set; }
+        public bool Constructed { get; private set; }
+        /// <summary>The tag's name: SEQUENCE, INTEGER, [0], ...</summary>
+        public string TagName => Class == TagClass.ContextSpecific ? $"[{TagNumber}]"
+            : Class == TagClass.Universal && TagNumber < Names.Length && Names[TagNumber] != "" ? Names[TagNumber] : $"[{Class} {TagNumber}]";
+        /// <summary>The node's content octets (without tag and length).</summary>
+        public byte[] Content { get; private set; }
+        public List<AsnObject> Children { get; } = new List<AsnObject>();
         /// <summary>The node's whole encoding.</summary>
         public byte[] Data { get; protected set; }
         public int Length => Data == null ? 0 : Data.Length;
-        public static AsnObject Decode(byte[] data) => throw new NotImplementedException();
-        public string ToReadableString() => throw new NotImplementedException();
+
+        /// <summary>
+        /// A primitive node's value: OIDs dotted, integers as BigInteger, times as UTC DateTime,
+        /// strings as text, other content as hex (as text when printable and not universal).
+        /// </summary>
+        public object Value
+        {
+            get
+            {
+                if (Constructed) return null;
+                try
+                {
+                    switch (Class == TagClass.Universal ? TagNumber : -1)
+                    {
+                        case 1: return Content.Any(b => b != 0);
+                        case 2: case 10: return new BigInteger(Content, false, true);
+                        case 5: return "";
+                        case 6: return AsnDecoder.ReadObjectIdentifier(Data, R, out _);
+                        case 23: return AsnDecoder.ReadUtcTime(Data, R, out _).UtcDateTime;
+                        case 24: return AsnDecoder.ReadGeneralizedTime(Data, R, out _).UtcDateTime;
+                        case 12: case 18: case 19: case 20: case 22: case 26: case 30:
+                            return AsnDecoder.ReadCharacterString(Data, R, (UniversalTagNumber)TagNumber, out _);
+                    }
+                }
+                catch (AsnContentException) { }
+                return Class != TagClass.Universal && Content.All(b => b >= 32 && b < 127) ? Encoding.ASCII.GetString(Content) : Convert.ToHexString(Content);
+            }
+        }
+
+        /// <summary>Parses the first BER/DER element in data.</summary>
+        public static AsnObject Decode(byte[] data) => Decode(data, out _);
+
+        static AsnObject Decode(ReadOnlyMemory<byte> src, out int used)
+        {
+            var tag = Asn1Tag.Decode(src.Span, out _);
+            AsnDecoder.ReadEncodedValue(src.Span, R, out int off, out int len, out used);
+            var o = new AsnObject { Class = tag.TagClass, TagNumber = tag.TagValue, Constructed = tag.IsConstructed,
+                Data = src.Slice(0, used).ToArray(), Content = src.Slice(off, len).ToArray() };
+            int n = 0;
+            for (var rest = src.Slice(off, len); o.Constructed && !rest.IsEmpty; rest = rest.Slice(n))
+                o.Children.Add(Decode(rest, out n));
+            return o;
+        }
+
+        /// <summary>An indented dump: one line per node with its tag name and value.</summary>
+        public string ToReadableString()
+        {
+            var sb = new StringBuilder();
+            Dump(sb, 0);
+            return sb.ToString();
+        }
+
+        void Dump(StringBuilder sb, int depth)
+        {
+            object v = Value;
+            if (v is string s && Class == TagClass.Universal && TagNumber == 6 && Oids.MapOid(s) is var m && m.FriendlyName != s)
+                v = $"{s} ({m.FriendlyName})";
+            sb.Append(' ', depth * 2).Append(TagName).AppendLine(v is DateTime d ? " " + d.ToString("u") : v == null ? "" : " " + v);
+            foreach (var c in Children) c.Dump(sb, depth + 1);
+        }
     }
 }

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Formats.Asn1;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using pelvilia.cylarex.pkilib.common;
 
 namespace pelvilia.cylarex.pkilib.cert
 {
@@ -15,17 +19,46 @@ namespace pelvilia.cylarex.pkilib.cert
     {
         public WindowsCertificate(X509Certificate2 cert) { XCertificate = cert; }
         public X509Certificate2 XCertificate { get; }
+        public override string ToString() => XCertificate.Subject;
 
         /// <summary>
         /// Certificates whose subject, issuer, thumbprint or serial contains text, in the given
         /// store, or in every location and store name when both are null.
         /// </summary>
-        public static IEnumerable<ICertificate> FindCertificate(string text, StoreLocation? location = null, StoreName? store = null) => throw new NotImplementedException();
+        public static IEnumerable<ICertificate> FindCertificate(string text, StoreLocation? location = null, StoreName? store = null)
+        {
+            var res = new List<ICertificate>();
+            foreach (var l in location.HasValue ? new[] { location.Value } : Enum.GetValues<StoreLocation>())
+                foreach (var n in store.HasValue ? new[] { store.Value } : Enum.GetValues<StoreName>())
+                {
+                    using var s = new X509Store(n, l);
+                    try
+                    {
+                        s.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+                    }
+                    catch (Exception ex) when (!(location.HasValue && store.HasValue) && (ex is CryptographicException || ex is PlatformNotSupportedException))
+                    {
+                        Dbg.log.Debug($"Skipping store {l}\\{n}: {ex.Message}");
+                        continue;
+                    }
+                    res.AddRange(s.Certificates.Where(c => new[] { c.Subject, c.Issuer, c.Thumbprint, c.SerialNumber }
+                        .Any(f => f.Contains(text, StringComparison.OrdinalIgnoreCase))).Select(c => new WindowsCertificate(c)));
+                }
+            return res;
+        }
     }
 
     public static class CertExtensions
     {
         /// <summary>The URIs in the CRL Distribution Points extension; none without one.</summary>
-        public static IEnumerable<Uri> Crls(this X509Certificate2 cert) => throw new NotImplementedException();
+        public static IEnumerable<Uri> Crls(this X509Certificate2 cert)
+        {
+            var ext = cert.Extensions["2.5.29.31"];
+            if (ext == null) return Enumerable.Empty<Uri>();
+            // DistributionPoint [0] distributionPoint, then [0] fullName, then [6] URI names.
+            IEnumerable<AsnObject> Ctx(IEnumerable<AsnObject> l, int tag) =>
+                l.SelectMany(o => o.Children).Where(c => c.Class == TagClass.ContextSpecific && c.TagNumber == tag);
+            return Ctx(Ctx(Ctx(AsnObject.Decode(ext.RawData).Children, 0), 0), 6).Select(u => new Uri((string)u.Value)).ToList();
+        }
     }
 }
