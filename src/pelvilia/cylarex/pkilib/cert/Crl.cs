@@ -19,21 +19,28 @@ namespace pelvilia.cylarex.pkilib.cert
         public Crl(byte[] data)
         {
             if (data == null || data.Length == 0) throw new ArgumentException("No CRL data");
-            AsnObject = AsnObject.Decode(data);
-            var tbs = AsnObject.Children[0].Children;
-            int i = tbs[0].TagNumber == 2 ? 1 : 0;
-            Issuer = new X500DistinguishedName(tbs[i + 1].Data).Name;
-            ThisUpdate = (DateTime)tbs[i + 2].Value;
-            foreach (var n in tbs.Skip(i + 3))
+            try
             {
-                if (n.Value is DateTime d) NextUpdate = d;
-                else if (n.Class == TagClass.ContextSpecific) CrlNumber = (BigInteger?)Ext(n.Children[0], "2.5.29.20")?.Value;
-                else RevokedCertificates.AddRange(n.Children.Select(e => new RevokedCertificate
+                AsnObject = AsnObject.Decode(data);
+                var tbs = AsnObject.Children[0].Children;
+                int i = tbs[0].TagNumber == 2 ? 1 : 0;
+                Issuer = new X500DistinguishedName(tbs[i + 1].Data).Name;
+                ThisUpdate = (DateTime)tbs[i + 2].Value;
+                foreach (var n in tbs.Skip(i + 3))
                 {
-                    SerialNumber = Convert.ToHexString(e.Children[0].Content),
-                    RevocationDate = (DateTime)e.Children[1].Value,
-                    Reason = (X509RevocationReason?)(int?)(BigInteger?)Ext(e.Children.ElementAtOrDefault(2), "2.5.29.21")?.Value
-                }));
+                    if (n.Value is DateTime d) NextUpdate = d;
+                    else if (n.Class == TagClass.ContextSpecific) CrlNumber = (BigInteger?)Ext(n.Children[0], "2.5.29.20")?.Value;
+                    else RevokedCertificates.AddRange(n.Children.Select(e => new RevokedCertificate
+                    {
+                        SerialNumber = Convert.ToHexString(e.Children[0].Content),
+                        RevocationDate = (DateTime)e.Children[1].Value,
+                        Reason = (X509RevocationReason?)(int?)(BigInteger?)Ext(e.Children.ElementAtOrDefault(2), "2.5.29.21")?.Value
+                    }));
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new FormatException("The data is not a CRL: " + ex.Message, ex);
             }
         }
 
@@ -68,5 +75,6 @@ namespace pelvilia.cylarex.pkilib.cert
         public string SerialNumber { get; set; }
         public DateTime RevocationDate { get; set; }
         public X509RevocationReason? Reason { get; set; }
+        public override string ToString() => SerialNumber;
     }
 }

@@ -4,6 +4,7 @@ using System.Formats.Asn1;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using pelvilia.cylarex.pkilib.common;
 
 namespace pelvilia.cylarex.pkilib.cert
@@ -58,7 +59,7 @@ namespace pelvilia.cylarex.pkilib.cert
             // DistributionPoint [0] distributionPoint, then [0] fullName, then [6] URI names.
             IEnumerable<AsnObject> Ctx(IEnumerable<AsnObject> l, int tag) =>
                 l.SelectMany(o => o.Children).Where(c => c.Class == TagClass.ContextSpecific && c.TagNumber == tag);
-            return Ctx(Ctx(Ctx(AsnObject.Decode(ext.RawData).Children, 0), 0), 6).Select(u => new Uri((string)u.Value)).ToList();
+            return Ctx(Ctx(Ctx(AsnObject.Decode(ext.RawData).Children, 0), 0), 6).Select(u => new Uri(Encoding.ASCII.GetString(u.Content))).ToList();
         }
     }
 }
