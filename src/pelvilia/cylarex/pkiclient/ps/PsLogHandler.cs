@@ -214,7 +214,23 @@ namespace pelvilia.cylarex.pkiclient.ps
                     return;
                 }
             }
-            write(cmdlet);
+            try
+            {
+                write(cmdlet);
+            }
+            catch (PSInvalidOperationException)
+            {
+                // In a pipeline of this module's cmdlets every command pushes its handler, so the
+                // top one may belong to a command that is not running now: the message goes to the
+                // next handler whose cmdlet may write.
+                foreach (var h in pkilib.common.Dbg.Handlers)
+                {
+                    if (h == this || !(h is PsLogHandler ph)) continue;
+                    try { write(ph.cmdlet); return; }
+                    catch (PSInvalidOperationException) { }
+                }
+                throw;
+            }
         }
 
         /// <summary>

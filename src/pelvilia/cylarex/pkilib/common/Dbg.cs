@@ -28,6 +28,9 @@ namespace pelvilia.cylarex.pkilib.common
 
         public static ILogHandler Pop() { lock (sync) return handlers.Count > 0 ? handlers.Pop() : null; }
 
+        /// <summary>All pushed handlers, top first.</summary>
+        public static ILogHandler[] Handlers { get { lock (sync) return handlers.ToArray(); } }
+
         public static ILogHandler Peek() { lock (sync) return handlers.Count > 0 ? handlers.Peek() : null; }
     }
 
