@@ -40,7 +40,7 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
         [Fact]
         public void BindingTestReportsSuccessFailureAndMissingHost()
         {
-            var res = Lines(Ad + " -IncludeUdpPorts | Test-ZPkiServiceBinding -Computer 127.0.0.1 | % { \"$($_.Binding) $($_.Result)\" }");
+            var res = Lines(Ad + " -IncludeUdpPorts -IncludeRpcPorts -QueryRpcServer 127.0.0.1 | Test-ZPkiServiceBinding -Computer 127.0.0.1 | % { \"$($_.Binding) $($_.Result)\" }");
             foreach (var ok in new[] { "tcp/389 (LDAP)", "tcp/88 (Kerberos)", "tcp/445 (SMB)", "tcp/135 (RPC endpoint mapper)" })
                 Assert.Contains(ok + " Success", res);
             Assert.Contains("tcp/9389 (AD Web Services) Failed", res);
