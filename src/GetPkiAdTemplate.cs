@@ -4,6 +4,7 @@ using pelvilia.cylarex.pkilib.common;
 using System;
 using System.Security.Cryptography;
 using System.Linq;
+using System.Collections.Generic;
 
 namespace pelvilia.cylarex.pkiclient.ps.commands
 {
@@ -77,21 +78,23 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
         }
         protected override void ProcessRecord()
         {
-            // Name is checked before Oid, so when both are given Oid is ignored. PublishedBy is
-            // never read here.
+            // Name is checked before Oid, so when both are given Oid is ignored. PublishedBy keeps
+            // the templates the named CA publishes.
             Dbg.log = l;
+            bool pub = _includePubl || !string.IsNullOrWhiteSpace(PublishedBy);
+            Func<IEnumerable<pkilib.cert.ICertTemplate>, IEnumerable<pkilib.cert.ICertTemplate>> f = ts => string.IsNullOrWhiteSpace(PublishedBy) ? ts : ts.Where(t => t.PublishingCAs.Contains(PublishedBy, StringComparer.OrdinalIgnoreCase));
             try {
                 if (!string.IsNullOrWhiteSpace(Name)) {
-                    WriteObject(pm.GetTemplates(Name, _includePubl), true);
+                    WriteObject(f(pm.GetTemplates(Name, pub)), true);
                     return;
                 } else if (!string.IsNullOrWhiteSpace(Oid)) {
                     // Builds an Oid from the text and compares by dotted value, skipping templates
                     // that have no OID. This loads all templates and filters on the client.
                     var o = new Oid(Oid);
-                    WriteObject(pm.GetTemplates("", _includePubl).Where(t => t.TemplateOid != null && t.TemplateOid.Value == o.Value), true);
+                    WriteObject(f(pm.GetTemplates("", pub)).Where(t => t.TemplateOid != null && t.TemplateOid.Value == o.Value), true);
                     return;
                 } else {
-                    WriteObject(pm.GetTemplates("", _includePubl), true);
+                    WriteObject(f(pm.GetTemplates("", pub)), true);
                     return;
                 }
 

@@ -104,12 +104,14 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                         l.Warn("Template requires AD DN as subject. If request is submitted using this template, supplied value will not be honoured by CA.");
                 }
             }
-            // Only Subject is copied onto the request; other parameters and template settings are
-            // not applied here.
+            // All parameters and the template go onto the request, which is then made with a new key.
             pkilib.CertificateRequest req = pm.CreateCertificateRequest();
             if (!string.IsNullOrWhiteSpace(Subject)) {
                 req.Subject = Subject;
             }
+            req.KeyAlg = KeyAlg; req.KeySize = KeySize; req.Hash = Hash; req.SANs = SANs;
+            req.Template = t; req.EnforceTemplate = EnforceTemplate; req.CryptoProvider = CryptoProvider;
+            try { req.Generate(); } catch (UserArgumentException ex) { l.ErrArgumentTerminate(ex.Message); }
             WriteObject(req);
         }
     }

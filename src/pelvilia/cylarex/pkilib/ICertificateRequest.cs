@@ -6,5 +6,7 @@ namespace pelvilia.cylarex.pkilib
     public interface ICertificateRequest
     {
         string Subject { get; set; }
+        /// <summary>The PKCS#10 request in PEM form.</summary>
+        string Pem { get; }
     }
 }
