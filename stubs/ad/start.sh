@@ -1,0 +1,48 @@
+#!/usr/bin/env bash
+# Stand-in for an Active Directory domain controller: a Samba AD DC for corp.example (dc1) on
+# loopback, provisioned once into run/, with this machine made a domain member (hosts line,
+# resolver, krb5.conf, Kerberos ticket of Administrator) and the PKI seed loaded once. Idempotent.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+source "$here/../env.sh"
+run=$here/run pass='Corp-Stand-in-1'
+mkdir -p "$run"
+[ -f "$run/resolv.conf" ] || cp /etc/resolv.conf "$run/resolv.conf"
+if [ ! -f "$run/etc/smb.conf" ]; then
+    fwd=$(awk '$1=="nameserver" && $2!="127.0.0.1" {print $2; exit}' "$run/resolv.conf")
+    samba-tool domain provision --targetdir="$run" --realm=CORP.EXAMPLE --domain=CORP \
+        --host-name=dc1 --server-role=dc --dns-backend=SAMBA_INTERNAL --adminpass="$pass" \
+        --host-ip=127.0.0.1 --option="interfaces=lo" --option="bind interfaces only=yes" --option="pid directory=$run" \
+        --option="log file=$run/samba.log" \
+        ${fwd:+--option="dns forwarder=$fwd"} >"$run/provision.log" 2>&1
+fi
+grep -q ' dc1.corp.example ' /etc/hosts || echo '127.0.0.1 dc1.corp.example dc1 corp.example' >>/etc/hosts
+{ printf 'search corp.example\nnameserver 127.0.0.1\n'
+  grep -v -e '^search' -e '^nameserver 127.0.0.1$' "$run/resolv.conf"; } >"$run/resolv.new"
+cat "$run/resolv.new" >/etc/resolv.conf
+cat >"$KRB5_CONFIG" <<K
+[libdefaults]
+    default_realm = CORP.EXAMPLE
+    dns_lookup_kdc = false
+    dns_lookup_realm = false
+    rdns = false
+[realms]
+    CORP.EXAMPLE = {
+        kdc = 127.0.0.1
+    }
+[domain_realm]
+    corp.example = CORP.EXAMPLE
+    .corp.example = CORP.EXAMPLE
+K
+pid=$(cat "$run/samba.pid" 2>/dev/null || true)
+ps -o stat= -p "${pid:-0}" 2>/dev/null | grep -qv Z || samba -s "$run/etc/smb.conf"
+for i in $(seq 60); do
+    ldapsearch -x -LLL -H ldap://127.0.0.1 -s base -b '' defaultNamingContext >/dev/null 2>&1 &&
+        echo "$pass" | kinit Administrator@CORP.EXAMPLE >/dev/null 2>&1 && break
+    [ "$i" = 60 ] && { echo "Samba DC did not answer (see $run/samba.log, $run/provision.log)" >&2; exit 1; }
+    sleep 1
+done
+if [ ! -f "$run/seeded" ] && [ -f "$here/seed.py" ]; then
+    /usr/bin/python3 "$here/seed.py" "$run" | ldapmodify -a -Q -Y GSSAPI -H ldap://dc1.corp.example >/dev/null
+    touch "$run/seeded"
+fi
