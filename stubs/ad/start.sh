@@ -42,7 +42,15 @@ for i in $(seq 60); do
     [ "$i" = 60 ] && { echo "Samba DC did not answer (see $run/samba.log, $run/provision.log)" >&2; exit 1; }
     sleep 1
 done
-if [ ! -f "$run/seeded" ] && [ -f "$here/seed.py" ]; then
+if [ ! -f "$run/seeded" ]; then
+    mkdir -p "$run/ca" && cd "$run/ca"
+    openssl req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out ca.pem -days 3650 \
+        -subj '/DC=example/DC=corp/CN=Corp Issuing CA' 2>/dev/null
+    printf 'R\t301231000000Z\t%s\t%s\tunknown\t/CN=x\n' 260101000000Z 1A2B3C4D 260201000000Z,keyCompromise 5E6F7081 >index.txt
+    echo 01 >crlnumber
+    printf '[ca]\ndefault_ca=c\n[c]\ndatabase=index.txt\ncrlnumber=crlnumber\ndefault_md=sha256\ndefault_crl_days=3650\n' >ca.cnf
+    openssl ca -config ca.cnf -gencrl -keyfile key.pem -cert ca.pem -out crl.pem 2>/dev/null
+    openssl x509 -in ca.pem -outform DER -out ca.der && openssl crl -in crl.pem -outform DER -out crl.der
     /usr/bin/python3 "$here/seed.py" "$run" | ldapmodify -a -Q -Y GSSAPI -H ldap://dc1.corp.example >/dev/null
     touch "$run/seeded"
 fi
