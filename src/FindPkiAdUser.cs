@@ -47,7 +47,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                 var name = EscapeLdapValue(Name);
                 // Name is matched as a substring on cn, name, displayname and samaccountname, but
                 // only exactly on mail and userPrincipalName.
-                LdapFilter = "(&(" + LdapFilter + ")(|" +
+                LdapFilter = "(&" + LdapFilter + "(|" +
                     "(cn=*" + name + "*)" + 
                     "(name=*" + name + "*)" + 
                     "(displayname=*" + name + "*)" + 

@@ -20,20 +20,8 @@ grep -q ' dc1.corp.example ' /etc/hosts || echo '127.0.0.1 dc1.corp.example dc1 
 { printf 'search corp.example\nnameserver 127.0.0.1\n'
   grep -v -e '^search' -e '^nameserver 127.0.0.1$' "$run/resolv.conf"; } >"$run/resolv.new"
 cat "$run/resolv.new" >/etc/resolv.conf
-cat >"$KRB5_CONFIG" <<K
-[libdefaults]
-    default_realm = CORP.EXAMPLE
-    dns_lookup_kdc = false
-    dns_lookup_realm = false
-    rdns = false
-[realms]
-    CORP.EXAMPLE = {
-        kdc = 127.0.0.1
-    }
-[domain_realm]
-    corp.example = CORP.EXAMPLE
-    .corp.example = CORP.EXAMPLE
-K
+printf '[libdefaults]\ndefault_realm = CORP.EXAMPLE\ndns_lookup_kdc = false\nrdns = false
+[realms]\nCORP.EXAMPLE = {\nkdc = 127.0.0.1\n}\n' >"$KRB5_CONFIG"
 pid=$(cat "$run/samba.pid" 2>/dev/null || true)
 ps -o stat= -p "${pid:-0}" 2>/dev/null | grep -qv Z || samba -s "$run/etc/smb.conf"
 for i in $(seq 60); do
@@ -51,6 +39,7 @@ if [ ! -f "$run/seeded" ]; then
     printf '[ca]\ndefault_ca=c\n[c]\ndatabase=index.txt\ncrlnumber=crlnumber\ndefault_md=sha256\ndefault_crl_days=3650\n' >ca.cnf
     openssl ca -config ca.cnf -gencrl -keyfile key.pem -cert ca.pem -out crl.pem 2>/dev/null
     openssl x509 -in ca.pem -outform DER -out ca.der && openssl crl -in crl.pem -outform DER -out crl.der
-    /usr/bin/python3 "$here/seed.py" "$run" | ldapmodify -a -Q -Y GSSAPI -H ldap://dc1.corp.example >/dev/null
+    sid=$(awk '/DOMAIN SID:/ {print $NF}' "$run/provision.log")
+    /usr/bin/python3 "$here/seed.py" "$run" "$sid" | ldapmodify -a -Q -Y GSSAPI -H ldap://dc1.corp.example >/dev/null
     touch "$run/seeded"
 fi

@@ -1,28 +1,207 @@
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices.Protocols;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
+using DnsClient;
 using pelvilia.cylarex.pkilib.cert;
+using pelvilia.cylarex.pkilib.common;
 
 namespace pelvilia.cylarex.pkilib.ad
 {
     /// <summary>
-    /// IAdDiscovery over LDAP, bound with Negotiate as the signed-in user.
+    /// IAdDiscovery over LDAP, bound with Negotiate as the signed-in user. The target is the DC
+    /// given, else a DC (found through DNS SRV records) of the domain given, of the user's domain
+    /// or of the computer's domain. It connects when a query first needs the directory.
     /// </summary>
     public class AdDiscovery : IAdDiscovery
     {
+        private readonly string domainController, domain, site;
+        private readonly bool userDomain;
+        private LdapConnection connection;
+        private AdObject rootDse;
+
+        /// <summary>Discovery goes through DNS whether dnsOnly is set or not.</summary>
         public AdDiscovery(string domainController, string domain, bool userDomain, string site, bool dnsOnly)
         {
+            (this.domainController, this.domain, this.userDomain, this.site) = (domainController, domain, userDomain, site);
         }
 
-        public string PkiContainerOid => throw new NotImplementedException();
-        public AdObject GetAdRootDse() => throw new NotImplementedException();
-        public AdObject GetAdDomain() => throw new NotImplementedException();
-        public AdObject GetAdForest() => throw new NotImplementedException();
-        public string GetForestOid() => throw new NotImplementedException();
-        public MsSchemaVersions GetSchemaVersions(string exchDomainDn) => throw new NotImplementedException();
-        public IEnumerable<AdObject> FindAdObject(AdQuery q) => throw new NotImplementedException();
-        public void AddQueryDefaultUserProperties(AdQuery q) => throw new NotImplementedException();
-        public IEnumerable<string> getAdCasConfigString() => throw new NotImplementedException();
-        public IEnumerable<AdObject> GetEnrollmentServices() => throw new NotImplementedException();
+        private LdapConnection Connection => connection ??= Connect();
+
+        private LdapConnection Connect()
+        {
+            var (host, port) = domainController != null ? (domainController, 389) : FindDc();
+            Dbg.log.Debug("Connecting to LDAP on {0}:{1}", host, port);
+            try
+            {
+                // A quick TCP probe, so an unreachable DC fails in seconds.
+                using (var tcp = new TcpClient())
+                    if (!tcp.ConnectAsync(host, port).Wait(5000)) throw new TimeoutException("no answer in 5 s");
+                var c = new LdapConnection(new LdapDirectoryIdentifier(host, port), null, AuthType.Negotiate) { Timeout = TimeSpan.FromSeconds(30) };
+                c.SessionOptions.ProtocolVersion = 3;
+                c.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
+                c.Bind();
+                return c;
+            }
+            catch (Exception ex)
+            {
+                throw new ConnectionException($"Cannot connect to domain controller {host}: {(ex as AggregateException)?.InnerException.Message ?? ex.Message}", ex);
+            }
+        }
+
+        /// <summary>A DC of the target domain (in the site, if one is given) from its SRV records.</summary>
+        private (string, int) FindDc()
+        {
+            string d = domain ?? (userDomain ? Environment.GetEnvironmentVariable("USERDNSDOMAIN") : null) ?? ComputerDomain();
+            if (string.IsNullOrEmpty(d)) throw new ConnectionException("No domain found: give a domain or a domain controller");
+            var dns = new LookupClient(new LookupClientOptions { Timeout = TimeSpan.FromSeconds(3), Retries = 1 });
+            foreach (var name in new[] { $"_ldap._tcp.{site}._sites.dc._msdcs.{d}", $"_ldap._tcp.dc._msdcs.{d}" }.Skip(site == null ? 1 : 0))
+            {
+                Dbg.log.Debug("Looking up DNS SRV {0}", name);
+                try
+                {
+                    var srv = dns.Query(name, QueryType.SRV).Answers.SrvRecords().OrderBy(r => r.Priority).ThenByDescending(r => r.Weight).FirstOrDefault();
+                    if (srv != null) return (srv.Target.Value.TrimEnd('.'), srv.Port);
+                }
+                catch (DnsResponseException ex) { throw new ConnectionException($"DNS lookup of {name} failed: {ex.Message}", ex); }
+            }
+            throw new ConnectionException("No domain controller found in DNS for domain " + d);
+        }
+
+        /// <summary>The machine's DNS domain, else the resolver's search domain.</summary>
+        private static string ComputerDomain()
+        {
+            string d = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+            if (string.IsNullOrEmpty(d) && File.Exists("/etc/resolv.conf"))
+                d = File.ReadLines("/etc/resolv.conf").Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+                    .FirstOrDefault(w => w.Length > 1 && (w[0] == "search" || w[0] == "domain"))?[1];
+            return d;
+        }
+
+        /// <summary>
+        /// Runs a search page by page; binary attributes keep bytes, text ones strings. Continuation
+        /// references name the naming contexts below the base (configuration, schema, DNS zones),
+        /// which the DC holds too: they are searched over the same binding.
+        /// </summary>
+        private List<AdObject> Search(string baseDn, string filter, SearchScope scope, params string[] attrs)
+        {
+            var req = new SearchRequest(baseDn, filter, scope, attrs.Length == 0 ? null : attrs);
+            var page = new PageResultRequestControl(500);
+            if (scope != SearchScope.Base) req.Controls.Add(page);
+            if (attrs.Contains(AdSchema.nTSecurityDescriptor.Name, StringComparer.OrdinalIgnoreCase))
+                req.Controls.Add(new SecurityDescriptorFlagControl(System.DirectoryServices.Protocols.SecurityMasks.Dacl));
+            Dbg.log.Trace("LDAP search {0} {1} {2}", baseDn, scope, filter);
+            var res = new List<AdObject>();
+            var refs = new List<Uri>();
+            byte[] cookie;
+            do
+            {
+                var resp = (SearchResponse)Connection.SendRequest(req);
+                foreach (SearchResultEntry e in resp.Entries)
+                {
+                    var o = new AdObject { DistinguishedName = e.DistinguishedName };
+                    foreach (DirectoryAttribute d in e.Attributes.Values)
+                    {
+                        var a = o[d.Name] = new AdAttribute { SchemaName = AdSchema.GetSchemaNameFor(d.Name, false) };
+                        foreach (byte[] v in d.GetValues(typeof(byte[])))
+                            if (AdSchema.Binary.Contains(d.Name) || !IsText(v)) a.BinaryValues.Add(v);
+                            else a.Values.Add(Encoding.UTF8.GetString(v));
+                    }
+                    res.Add(o);
+                }
+                refs.AddRange(resp.References.Cast<SearchResultReference>().SelectMany(r => r.Reference));
+                page.Cookie = cookie = resp.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
+            } while (cookie?.Length > 0);
+            foreach (var u in refs)
+                try { res.AddRange(Search(Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/')), filter, scope, attrs)); }
+                catch (DirectoryException ex) { Dbg.log.Debug("Skipped reference {0}: {1}", u, ex.Message); }
+            return res;
+        }
+
+        private static bool IsText(byte[] v)
+        {
+            try { return new UTF8Encoding(false, true).GetString(v).All(c => c >= ' ' || c == '\t' || c == '\r' || c == '\n'); }
+            catch (ArgumentException) { return false; }
+        }
+
+        /// <summary>An attribute's first value on one object, null if either is absent.</summary>
+        private string Read(string dn, string attr)
+        {
+            try
+            {
+                var o = Search(dn, "(objectClass=*)", SearchScope.Base, attr).FirstOrDefault();
+                return o != null && o.ContainsKey(attr) ? o[attr].Value : null;
+            }
+            catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NoSuchObject) { return null; }
+        }
+
+        private string RootDse(string name) => GetAdRootDse()[name].Value;
+
+        private string PkiContainer => "CN=Public Key Services,CN=Services," + RootDse("configurationNamingContext");
+
+        public string PkiContainerOid => "CN=OID," + PkiContainer;
+
+        public AdObject GetAdRootDse() => rootDse ??= Search("", "(objectClass=*)", SearchScope.Base).First();
+
+        public AdObject GetAdDomain() => Search(RootDse("defaultNamingContext"), "(objectClass=*)", SearchScope.Base).First();
+
+        /// <summary>Forest-wide data: the root domain, the forest level, the domains and partitions.</summary>
+        public AdObject GetAdForest()
+        {
+            var f = new AdObject { DistinguishedName = "CN=Partitions," + RootDse("configurationNamingContext") };
+            var refs = Search(f.DistinguishedName, "(objectClass=crossRef)", SearchScope.OneLevel, "nCName", "dnsRoot", "nETBIOSName");
+            void Set(string name, IEnumerable<string> values)
+            {
+                f[name] = new AdAttribute { SchemaName = new AdSchemaAttribute(name) };
+                f[name].Values.AddRange(values);
+            }
+            Set("name", refs.Where(r => r["nCName"].Value == RootDse("rootDomainNamingContext")).Select(r => r["dnsRoot"].Value));
+            foreach (var n in new[] { "rootDomainNamingContext", "forestFunctionality", "configurationNamingContext", "schemaNamingContext" })
+                Set(n, new[] { RootDse(n) });
+            Set("domains", refs.Where(r => r.ContainsKey("nETBIOSName")).Select(r => r["dnsRoot"].Value));
+            Set("partitions", refs.Select(r => r["nCName"].Value));
+            return f;
+        }
+
+        public string GetForestOid() => Read(PkiContainerOid, AdSchema.msPKICertTemplateOID.Name);
+
+        public MsSchemaVersions GetSchemaVersions(string exchDomainDn)
+        {
+            string schema = RootDse("schemaNamingContext");
+            return new MsSchemaVersions
+            {
+                AdSchemaVersion = Read(schema, "objectVersion"),
+                ExchangeSchemaVersion = Read("CN=ms-Exch-Schema-Version-Pt," + schema, "rangeUpper"),
+                ExchangeSystemVersion = Read("CN=Microsoft Exchange System Objects," + (exchDomainDn ?? RootDse("defaultNamingContext")), "objectVersion"),
+            };
+        }
+
+        public IEnumerable<AdObject> FindAdObject(AdQuery q)
+        {
+            return Search(q.BaseObject ?? RootDse("defaultNamingContext"), q.LdapFilter, Enum.Parse<SearchScope>(q.SearchScope, true),
+                q.ReturnAttributes.Select(a => a.Name).ToArray());
+        }
+
+        public void AddQueryDefaultUserProperties(AdQuery q)
+        {
+            foreach (var n in "cn name displayName sAMAccountName userPrincipalName mail givenName sn distinguishedName objectSid memberOf userAccountControl whenCreated".Split(' '))
+                if (!q.ReturnAttributes.Contains(new AdSchemaAttribute(n))) q.ReturnAttributes.Add(AdSchema.GetSchemaNameFor(n, false));
+        }
+
+        public IEnumerable<string> getAdCasConfigString()
+        {
+            return GetEnrollmentServices().Select(es => es["dNSHostName"].Value + "\\" + es["cn"].Value).ToList();
+        }
+
+        public IEnumerable<AdObject> GetEnrollmentServices()
+        {
+            return Search("CN=Enrollment Services," + PkiContainer, "(objectClass=pKIEnrollmentService)", SearchScope.OneLevel,
+                "cn", "dNSHostName", "certificateTemplates", "cACertificate");
+        }
 
         public IEnumerable<ICertTemplate> getAdTemplates(string name, bool includePublishingCAs = false)
         {
@@ -30,9 +209,17 @@ namespace pelvilia.cylarex.pkilib.ad
         }
 
         /// <summary>
-        /// Reads the binary attribute an ldap:// URI names (ldap://host/DN?attribute?base?filter);
+        /// Reads the binary attribute an ldap:// URI names (ldap://host/DN?attribute?scope?filter);
         /// a host in the URI wins over the manager's target.
         /// </summary>
-        public static byte[] ReadLdapUri(Uri uri, PkiManager pm) => throw new NotImplementedException();
+        public static byte[] ReadLdapUri(Uri uri, PkiManager pm)
+        {
+            var p = Uri.UnescapeDataString(uri.Query).TrimStart('?').Split('?').Concat(new[] { "", "", "" }).ToArray();
+            string attr = p[0].Split(';')[0], filter = p[2] == "" ? "objectClass=*" : p[2];
+            var ad = uri.Host == "" ? (AdDiscovery)pm.GetAdDiscovery() : new AdDiscovery(uri.Host, null, false, null, false);
+            var o = ad.Search(Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/')), filter.StartsWith('(') ? filter : $"({filter})",
+                p[1] == "one" ? SearchScope.OneLevel : p[1] == "sub" ? SearchScope.Subtree : SearchScope.Base, attr).FirstOrDefault();
+            return o != null && o.ContainsKey(attr) && o[attr].BinaryValue != null ? o[attr].BinaryValue : throw new InvalidOperationException($"No {attr} at {uri}");
+        }
     }
 }

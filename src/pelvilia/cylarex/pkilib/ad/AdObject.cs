@@ -23,7 +23,44 @@ namespace pelvilia.cylarex.pkilib.ad
         public IEnumerable<string> Keys => attributes.Keys;
 
         /// <summary>The DACL of nTSecurityDescriptor, when it was read.</summary>
-        public IEnumerable<AdAccessRule> Access => throw new NotImplementedException();
+        public IEnumerable<AdAccessRule> Access
+        {
+            get
+            {
+                // A self-relative security descriptor: the DACL offset at 16, then the ACL header
+                // (ACE count at 4) and its ACEs; only (object) allow and deny ACEs are read.
+                var rules = new List<AdAccessRule>();
+                byte[] sd = ContainsKey(AdSchema.nTSecurityDescriptor.Name) ? this[AdSchema.nTSecurityDescriptor.Name].BinaryValue : null;
+                int dacl = sd == null || sd.Length < 20 ? 0 : BitConverter.ToInt32(sd, 16);
+                if (dacl == 0) return rules;
+                for (int i = 0, p = dacl + 8; i < BitConverter.ToUInt16(sd, dacl + 4); i++, p += BitConverter.ToUInt16(sd, p + 2))
+                {
+                    int type = sd[p], q = p + 8;
+                    if (type > 1 && type != 5 && type != 6) continue;
+                    var r = new AdAccessRule { Rights = (AdRights)BitConverter.ToInt32(sd, p + 4), Allow = type == 0 || type == 5, IsInherited = (sd[p + 1] & 0x10) != 0 };
+                    if (type >= 5)
+                    {
+                        int flags = BitConverter.ToInt32(sd, q);
+                        q += 4;
+                        if ((flags & 1) != 0) { r.ObjectType = new Guid(sd.AsSpan(q, 16)); q += 16; }
+                        if ((flags & 2) != 0) { r.InheritedObjectType = new Guid(sd.AsSpan(q, 16)); q += 16; }
+                    }
+                    r.Sid = SidToString(sd, q);
+                    rules.Add(r);
+                }
+                return rules;
+            }
+        }
+
+        /// <summary>The S-1-... form of a binary SID at offset o.</summary>
+        internal static string SidToString(byte[] b, int o)
+        {
+            long authority = 0;
+            for (int i = 2; i < 8; i++) authority = authority << 8 | b[o + i];
+            var s = "S-" + b[o] + "-" + authority;
+            for (int i = 0; i < b[o + 1]; i++) s += "-" + BitConverter.ToUInt32(b, o + 8 + 4 * i);
+            return s;
+        }
     }
 
     /// <summary>
@@ -61,5 +98,9 @@ namespace pelvilia.cylarex.pkilib.ad
         public Guid ObjectType { get; set; }
         public Guid InheritedObjectType { get; set; }
         public bool IsInherited { get; set; }
+        public override string ToString()
+        {
+            return (Allow ? "Allow " : "Deny ") + Sid + " " + Rights + (ObjectType == Guid.Empty ? "" : " " + ObjectType) + (IsInherited ? " (inherited)" : "");
+        }
     }
 }

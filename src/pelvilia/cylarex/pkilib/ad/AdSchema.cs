@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using pelvilia.cylarex.pkilib.common;
 
 namespace pelvilia.cylarex.pkilib.ad
 {
@@ -32,10 +36,25 @@ namespace pelvilia.cylarex.pkilib.ad
         public static readonly AdSchemaAttribute msPKIOIDUserNotice = new AdSchemaAttribute("msPKI-OID-User-Notice");
         public static readonly AdSchemaAttribute msPKICertTemplateOID = new AdSchemaAttribute("msPKI-Cert-Template-OID");
 
+        private static readonly Dictionary<string, AdSchemaAttribute> known = typeof(AdSchema).GetFields(BindingFlags.Public | BindingFlags.Static)
+            .Select(f => (AdSchemaAttribute)f.GetValue(null)).ToDictionary(a => a.Name, StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Attributes whose values are bytes, not text.</summary>
+        internal static readonly HashSet<string> Binary = new HashSet<string>(("objectSid objectGUID nTSecurityDescriptor " +
+            "cACertificate certificateRevocationList authorityRevocationList deltaRevocationList userCertificate " +
+            "crossCertificatePair pKIKeyUsage pKIExpirationPeriod pKIOverlapPeriod msDS-GenerationId logonHours " +
+            "thumbnailPhoto").Split(' '), StringComparer.OrdinalIgnoreCase);
+
         /// <summary>
-        /// The schema's spelling of a name the caller typed.
+        /// The schema's spelling of a name the caller typed; an unknown name keeps its spelling (the
+        /// directory answers with its own), or throws with failIfUnknown.
         /// </summary>
-        public static AdSchemaAttribute GetSchemaNameFor(string name, bool failIfUnknown) => throw new NotImplementedException();
+        public static AdSchemaAttribute GetSchemaNameFor(string name, bool failIfUnknown)
+        {
+            if (known.TryGetValue(name, out var a)) return a;
+            if (failIfUnknown) throw new UserArgumentException("Unknown attribute: " + name);
+            return new AdSchemaAttribute(name);
+        }
     }
 
     /// <summary>
