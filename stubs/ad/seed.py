@@ -11,8 +11,11 @@ md5 = lambda s: hashlib.md5(s.encode()).hexdigest().upper()
 arc = lambda s: str(int(md5(s)[:6], 16))
 pks = 'CN=Public Key Services,CN=Services,CN=Configuration,DC=corp,DC=example'
 forest = '1.3.6.1.4.1.311.21.8.' + '.'.join(arc('f%d' % i) for i in range(6))
-out = [Template(open(sys.argv[0][:-2] + 'ldif').read()).substitute(pks=pks, forest=forest,
-    cacert=b64(open(run + '/ca/ca.der', 'rb').read()), crl=b64(open(run + '/ca/crl.der', 'rb').read()))]
+ca = b64(open(run + '/ca/ca.der', 'rb').read())
+out = [Template(open(sys.argv[0][:-2] + 'ldif').read()).substitute(pks=pks, forest=forest, cacert=ca,
+    crl=b64(open(run + '/ca/crl.der', 'rb').read()))] + [f'dn: CN=Corp Issuing CA,CN={c},{pks}\nobjectClass: '
+    f'certificationAuthority\ncACertificate:: {ca}\nauthorityRevocationList:: AA==\ncertificateRevocationList:: AA==\n'
+    for c in ['Certification Authorities', 'AIA']]
 for u in ['Alice Andersson', 'Bob Berg', 'Carol Carlsson']:
     g, sn = u.split()
     out.append(f'dn: CN={u},CN=Users,DC=corp,DC=example\nobjectClass: user\nsAMAccountName: {g.lower()}\n'

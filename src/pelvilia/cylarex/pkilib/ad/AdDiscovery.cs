@@ -13,9 +13,8 @@ using pelvilia.cylarex.pkilib.common;
 namespace pelvilia.cylarex.pkilib.ad
 {
     /// <summary>
-    /// IAdDiscovery over LDAP, bound with Negotiate as the signed-in user. The target is the DC
-    /// given, else a DC (found through DNS SRV records) of the domain given, of the user's domain
-    /// or of the computer's domain. It connects when a query first needs the directory.
+    /// IAdDiscovery over LDAP, bound with Negotiate as the signed-in user, to the DC given or one
+    /// (from DNS SRV records) of the domain given, the user's or the computer's, when first needed.
     /// </summary>
     public class AdDiscovery : IAdDiscovery
     {
@@ -35,7 +34,7 @@ namespace pelvilia.cylarex.pkilib.ad
         private LdapConnection Connect()
         {
             var (host, port) = domainController != null ? (domainController, 389) : FindDc();
-            Dbg.log.Debug("Connecting to LDAP on {0}:{1}", host, port);
+            Dbg.log.Debug($"LDAP to {host}:{port}");
             try
             {
                 // A quick TCP probe, so an unreachable DC fails in seconds.
@@ -58,13 +57,13 @@ namespace pelvilia.cylarex.pkilib.ad
         {
             string d = domain ?? (userDomain ? Environment.GetEnvironmentVariable("USERDNSDOMAIN") : null) ?? ComputerDomain();
             if (string.IsNullOrEmpty(d)) throw new ConnectionException("No domain found: give a domain or a domain controller");
-            var dns = new LookupClient(new LookupClientOptions { Timeout = TimeSpan.FromSeconds(3), Retries = 1 });
             foreach (var name in new[] { $"_ldap._tcp.{site}._sites.dc._msdcs.{d}", $"_ldap._tcp.dc._msdcs.{d}" }.Skip(site == null ? 1 : 0))
             {
-                Dbg.log.Debug("Looking up DNS SRV {0}", name);
+                Dbg.log.Debug("DNS SRV " + name);
                 try
                 {
-                    var srv = dns.Query(name, QueryType.SRV).Answers.SrvRecords().OrderBy(r => r.Priority).ThenByDescending(r => r.Weight).FirstOrDefault();
+                    var srv = new LookupClient(new LookupClientOptions { Timeout = TimeSpan.FromSeconds(3) }).Query(name, QueryType.SRV)
+                        .Answers.SrvRecords().OrderBy(r => r.Priority).ThenByDescending(r => r.Weight).FirstOrDefault();
                     if (srv != null) return (srv.Target.Value.TrimEnd('.'), srv.Port);
                 }
                 catch (DnsResponseException ex) { throw new ConnectionException($"DNS lookup of {name} failed: {ex.Message}", ex); }
@@ -83,9 +82,8 @@ namespace pelvilia.cylarex.pkilib.ad
         }
 
         /// <summary>
-        /// Runs a search page by page; binary attributes keep bytes, text ones strings. Continuation
-        /// references name the naming contexts below the base (configuration, schema, DNS zones),
-        /// which the DC holds too: they are searched over the same binding.
+        /// A paged search. Continuation references name the naming contexts below the base
+        /// (configuration, schema, DNS zones), which the DC holds too: searched on the same binding.
         /// </summary>
         private List<AdObject> Search(string baseDn, string filter, SearchScope scope, params string[] attrs)
         {
@@ -94,7 +92,7 @@ namespace pelvilia.cylarex.pkilib.ad
             if (scope != SearchScope.Base) req.Controls.Add(page);
             if (attrs.Contains(AdSchema.nTSecurityDescriptor.Name, StringComparer.OrdinalIgnoreCase))
                 req.Controls.Add(new SecurityDescriptorFlagControl(System.DirectoryServices.Protocols.SecurityMasks.Dacl));
-            Dbg.log.Trace("LDAP search {0} {1} {2}", baseDn, scope, filter);
+            Dbg.log.Trace($"LDAP search {baseDn} {scope} {filter}");
             var res = new List<AdObject>();
             var refs = new List<Uri>();
             byte[] cookie;
@@ -106,10 +104,10 @@ namespace pelvilia.cylarex.pkilib.ad
                     var o = new AdObject { DistinguishedName = e.DistinguishedName };
                     foreach (DirectoryAttribute d in e.Attributes.Values)
                     {
-                        var a = o[d.Name] = new AdAttribute { SchemaName = AdSchema.GetSchemaNameFor(d.Name, false) };
+                        var a = o[d.Name] = new AdAttribute { SchemaName = new AdSchemaAttribute(d.Name) };
                         foreach (byte[] v in d.GetValues(typeof(byte[])))
-                            if (AdSchema.Binary.Contains(d.Name) || !IsText(v)) a.BinaryValues.Add(v);
-                            else a.Values.Add(Encoding.UTF8.GetString(v));
+                            if (IsText(v)) a.Values.Add(Encoding.UTF8.GetString(v));
+                            else a.BinaryValues.Add(v);
                     }
                     res.Add(o);
                 }
@@ -122,20 +120,19 @@ namespace pelvilia.cylarex.pkilib.ad
             return res;
         }
 
+        /// <summary>UTF-8 without control characters; binary values (SIDs, DER) fail that.</summary>
         private static bool IsText(byte[] v)
         {
             try { return new UTF8Encoding(false, true).GetString(v).All(c => c >= ' ' || c == '\t' || c == '\r' || c == '\n'); }
             catch (ArgumentException) { return false; }
         }
 
+        private AdObject Base(string dn, params string[] attrs) => Search(dn, "(objectClass=*)", SearchScope.Base, attrs).First();
+
         /// <summary>An attribute's first value on one object, null if either is absent.</summary>
         private string Read(string dn, string attr)
         {
-            try
-            {
-                var o = Search(dn, "(objectClass=*)", SearchScope.Base, attr).FirstOrDefault();
-                return o != null && o.ContainsKey(attr) ? o[attr].Value : null;
-            }
+            try { var o = Base(dn, attr); return o.ContainsKey(attr) ? o[attr].Value : null; }
             catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NoSuchObject) { return null; }
         }
 
@@ -145,9 +142,9 @@ namespace pelvilia.cylarex.pkilib.ad
 
         public string PkiContainerOid => "CN=OID," + PkiContainer;
 
-        public AdObject GetAdRootDse() => rootDse ??= Search("", "(objectClass=*)", SearchScope.Base).First();
+        public AdObject GetAdRootDse() => rootDse ??= Base("");
 
-        public AdObject GetAdDomain() => Search(RootDse("defaultNamingContext"), "(objectClass=*)", SearchScope.Base).First();
+        public AdObject GetAdDomain() => Base(RootDse("defaultNamingContext"));
 
         /// <summary>Forest-wide data: the root domain, the forest level, the domains and partitions.</summary>
         public AdObject GetAdForest()

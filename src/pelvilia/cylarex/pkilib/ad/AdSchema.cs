@@ -39,12 +39,6 @@ namespace pelvilia.cylarex.pkilib.ad
         private static readonly Dictionary<string, AdSchemaAttribute> known = typeof(AdSchema).GetFields(BindingFlags.Public | BindingFlags.Static)
             .Select(f => (AdSchemaAttribute)f.GetValue(null)).ToDictionary(a => a.Name, StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Attributes whose values are bytes, not text.</summary>
-        internal static readonly HashSet<string> Binary = new HashSet<string>(("objectSid objectGUID nTSecurityDescriptor " +
-            "cACertificate certificateRevocationList authorityRevocationList deltaRevocationList userCertificate " +
-            "crossCertificatePair pKIKeyUsage pKIExpirationPeriod pKIOverlapPeriod msDS-GenerationId logonHours " +
-            "thumbnailPhoto").Split(' '), StringComparer.OrdinalIgnoreCase);
-
         /// <summary>
         /// The schema's spelling of a name the caller typed; an unknown name keeps its spelling (the
         /// directory answers with its own), or throws with failIfUnknown.
@@ -68,7 +62,7 @@ namespace pelvilia.cylarex.pkilib.ad
         public string LdapFilter { get; set; } = "(objectClass=*)";
         public string BaseObject { get; set; }
         public string SearchScope { get; set; } = Subtree;
-        public System.Collections.Generic.List<AdSchemaAttribute> ReturnAttributes { get; } = new System.Collections.Generic.List<AdSchemaAttribute>();
+        public List<AdSchemaAttribute> ReturnAttributes { get; } = new List<AdSchemaAttribute>();
     }
 
     /// <summary>
