@@ -2,14 +2,14 @@ using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
 using Xunit;
-using NetRequest = System.Security.Cryptography.X509Certificates.CertificateRequest;
+using System.Security.Cryptography.X509Certificates;
 
 namespace pelvilia.cylarex.pkiclient.ps.Tests
 {
     public class CertRequestTests
     {
         /// <summary>openssl's text of a PEM request, with its self-signature check.</summary>
-        internal static string Openssl(string pem)
+        static string Openssl(string pem)
         {
             var p = Process.Start(new ProcessStartInfo("openssl", "req -text -noout -verify")
                 { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
@@ -26,7 +26,7 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
         public void EccRequestCarriesSubjectKeyHashAndSans()
         {
             string pem = Pem("-Subject 'CN=app.corp.example' -KeyAlg ECC -KeySize 384 -Hash SHA384 -SANs 'DNS:app.corp.example','UPN:app@corp.example'");
-            var req = NetRequest.LoadSigningRequestPem(pem, HashAlgorithmName.SHA384);
+            var req = CertificateRequest.LoadSigningRequestPem(pem, HashAlgorithmName.SHA384);
             Assert.Equal("CN=app.corp.example", req.SubjectName.Name);
             Assert.Equal(384, req.PublicKey.GetECDsaPublicKey().KeySize);
             string t = Openssl(pem);
@@ -37,7 +37,7 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
         [Fact]
         public void RsaAndDsaRequestsVerify()
         {
-            var rsa = NetRequest.LoadSigningRequestPem(Pem("-Subject 'CN=r' -KeySize 3072"), HashAlgorithmName.SHA256);
+            var rsa = CertificateRequest.LoadSigningRequestPem(Pem("-Subject 'CN=r' -KeySize 3072"), HashAlgorithmName.SHA256);
             Assert.Equal(3072, rsa.PublicKey.GetRSAPublicKey().KeySize);
             string t = Openssl(Pem("-Subject 'CN=d' -KeyAlg DSA -KeySize 2048 -SANs 'IP:10.0.0.1'"));
             foreach (var s in new[] { "verify OK", "dsaEncryption", "(2048 bit)", "dsa_with_SHA256", "IP Address:10.0.0.1" })

@@ -1,6 +1,5 @@
 using System;
 using System.Formats.Asn1;
-using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -54,8 +54,8 @@ namespace pelvilia.cylarex.pkilib.adcs
                 else if (g.Any(r => r.Rights.HasFlag(AdRights.ExtendedRight) && (r.ObjectType == Guid.Empty || r.ObjectType == enroll || r.ObjectType == autoEnroll)))
                     Add(3, broad[g.Key] + " can enroll");
             }
-            if (t.PublishingCAs?.Count > 0)
-                Add(1, "Published by " + string.Join(", ", t.PublishingCAs));
+            bool pub = t.PublishingCAs?.Count > 0;
+            Add(pub ? 1 : 0, pub ? "Published by " + string.Join(", ", t.PublishingCAs) : "Published by no CA");
             return t;
         }
     }
