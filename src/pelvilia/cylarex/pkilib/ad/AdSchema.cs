@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using pelvilia.cylarex.pkilib.common;
 
 namespace pelvilia.cylarex.pkilib.ad
 {
@@ -32,10 +36,19 @@ namespace pelvilia.cylarex.pkilib.ad
         public static readonly AdSchemaAttribute msPKIOIDUserNotice = new AdSchemaAttribute("msPKI-OID-User-Notice");
         public static readonly AdSchemaAttribute msPKICertTemplateOID = new AdSchemaAttribute("msPKI-Cert-Template-OID");
 
+        private static readonly Dictionary<string, AdSchemaAttribute> known = typeof(AdSchema).GetFields(BindingFlags.Public | BindingFlags.Static)
+            .Select(f => (AdSchemaAttribute)f.GetValue(null)).ToDictionary(a => a.Name, StringComparer.OrdinalIgnoreCase);
+
         /// <summary>
-        /// The schema's spelling of a name the caller typed.
+        /// The schema's spelling of a name the caller typed; an unknown name keeps its spelling (the
+        /// directory answers with its own), or throws with failIfUnknown.
         /// </summary>
-        public static AdSchemaAttribute GetSchemaNameFor(string name, bool failIfUnknown) => throw new NotImplementedException();
+        public static AdSchemaAttribute GetSchemaNameFor(string name, bool failIfUnknown)
+        {
+            if (known.TryGetValue(name, out var a)) return a;
+            if (failIfUnknown) throw new UserArgumentException("Unknown attribute: " + name);
+            return new AdSchemaAttribute(name);
+        }
     }
 
     /// <summary>
@@ -49,7 +62,7 @@ namespace pelvilia.cylarex.pkilib.ad
         public string LdapFilter { get; set; } = "(objectClass=*)";
         public string BaseObject { get; set; }
         public string SearchScope { get; set; } = Subtree;
-        public System.Collections.Generic.List<AdSchemaAttribute> ReturnAttributes { get; } = new System.Collections.Generic.List<AdSchemaAttribute>();
+        public List<AdSchemaAttribute> ReturnAttributes { get; } = new List<AdSchemaAttribute>();
     }
 
     /// <summary>
