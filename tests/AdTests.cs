@@ -69,7 +69,7 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
         }
 
         [Fact]
-        public void AccessRulesAndEnrollmentServices()
+        public void AccessRulesReferencesAndEnrollmentServices()
         {
             // No SearchBase: the domain search follows the reference into the configuration NC.
             var r = Ps.Run("Find-ZPkiAdObject -LdapFilter '(cn=CorpUser)' -Properties cn,nTSecurityDescriptor | % nTSecurityDescriptor | " +
@@ -78,6 +78,9 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
             Assert.Matches(@"^True S-1-5-21-\d+-\d+-\d+-513 ExtendedRight$", r.Text);
             r = Ps.Run("(Find-ZPkiAdObject -LdapFilter '(cn=Certificate Templates)' -Properties nTSecurityDescriptor).nTSecurityDescriptor | ? IsInherited");
             Assert.NotEmpty(r.Out);
+            // One level below the domain: the child naming contexts themselves, not their children.
+            r = Ps.Run("Find-ZPkiAdObject -LdapFilter '(|(cn=Configuration)(cn=Partitions))' -SearchScope OneLevel -Properties cn | % cn");
+            Assert.Equal("Configuration", r.Text);
             r = Ps.Run("Get-ZPkiAdCasConfigString");
             Assert.Equal(@"dc1.corp.example\Corp Issuing CA", r.Text);
         }
@@ -86,11 +89,12 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
         public void ReadLdapUriGivesTheSeededBytes()
         {
             var ca = Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("KRB5_CONFIG")), "ca");
-            var r = Ps.Run("$m = [pelvilia.cylarex.pkilib.PkiManager]::GetManager(); foreach ($u in " +
+            // The manager is shared: the target an earlier cmdlet left on it is cleared first.
+            var r = Ps.Run("$m = [pelvilia.cylarex.pkilib.PkiManager]::GetManager(); $m.Domain = $m.DomainController = $null; foreach ($u in " +
                 $"'ldap:///CN=Corp Issuing CA,CN=dc1,CN=CDP,{Pks}?certificateRevocationList?base?objectClass=cRLDistributionPoint', " +
                 $"'ldap://dc1.corp.example/CN=Corp%20Issuing%20CA,CN=AIA,{Pks}?cACertificate?base?objectClass=certificationAuthority', " +
                 $"'ldap:///CN=AIA,{Pks}?cACertificate?base') {{ ,[pelvilia.cylarex.pkilib.ad.AdDiscovery]::ReadLdapUri($u, $m) }}");
-            Assert.Equal(2, r.Out.Count);
+            Assert.True(r.Out.Count == 2, string.Join("; ", r.Errors));
             Assert.Equal(File.ReadAllBytes(Path.Combine(ca, "crl.der")), (byte[])r.Out[0].BaseObject);
             Assert.Equal(File.ReadAllBytes(Path.Combine(ca, "ca.der")), (byte[])r.Out[1].BaseObject);
             Assert.Contains(r.Errors, x => x.Contains("No cACertificate at"));

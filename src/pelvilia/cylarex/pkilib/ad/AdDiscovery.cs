@@ -23,10 +23,11 @@ namespace pelvilia.cylarex.pkilib.ad
         private LdapConnection connection;
         private AdObject rootDse;
 
-        /// <summary>Discovery goes through DNS whether dnsOnly is set or not.</summary>
+        /// <summary>Empty settings count as unset; discovery goes through DNS whether dnsOnly is set or not.</summary>
         public AdDiscovery(string domainController, string domain, bool userDomain, string site, bool dnsOnly)
         {
-            (this.domainController, this.domain, this.userDomain, this.site) = (domainController, domain, userDomain, site);
+            static string N(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
+            (this.domainController, this.domain, this.userDomain, this.site) = (N(domainController), N(domain), userDomain, N(site));
         }
 
         private LdapConnection Connection => connection ??= Connect();
@@ -115,10 +116,16 @@ namespace pelvilia.cylarex.pkilib.ad
                 page.Cookie = cookie = resp.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
             } while (cookie?.Length > 0);
             foreach (var u in refs)
-                try { res.AddRange(Search(Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/')), filter, scope, attrs)); }
+                try { res.AddRange(Search(Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/')), filter, Scope(UriParts(u)[1], scope), attrs)); }
                 catch (DirectoryException ex) { Dbg.log.Debug("Skipped reference {0}: {1}", u, ex.Message); }
             return res;
         }
+
+        /// <summary>The attribute, scope and filter of an LDAP URL, "" where absent.</summary>
+        private static string[] UriParts(Uri u) => Uri.UnescapeDataString(u.Query).Split('?').Skip(1).Concat(new[] { "", "", "" }).ToArray();
+
+        private static SearchScope Scope(string s, SearchScope none) =>
+            s == "base" ? SearchScope.Base : s == "one" ? SearchScope.OneLevel : s == "sub" ? SearchScope.Subtree : none;
 
         /// <summary>UTF-8 without control characters; binary values (SIDs, DER) fail that.</summary>
         private static bool IsText(byte[] v)
@@ -211,11 +218,11 @@ namespace pelvilia.cylarex.pkilib.ad
         /// </summary>
         public static byte[] ReadLdapUri(Uri uri, PkiManager pm)
         {
-            var p = Uri.UnescapeDataString(uri.Query).TrimStart('?').Split('?').Concat(new[] { "", "", "" }).ToArray();
+            var p = UriParts(uri);
             string attr = p[0].Split(';')[0], filter = p[2] == "" ? "objectClass=*" : p[2];
             var ad = uri.Host == "" ? (AdDiscovery)pm.GetAdDiscovery() : new AdDiscovery(uri.Host, null, false, null, false);
             var o = ad.Search(Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/')), filter.StartsWith('(') ? filter : $"({filter})",
-                p[1] == "one" ? SearchScope.OneLevel : p[1] == "sub" ? SearchScope.Subtree : SearchScope.Base, attr).FirstOrDefault();
+                Scope(p[1], SearchScope.Base), attr).FirstOrDefault();
             return o != null && o.ContainsKey(attr) && o[attr].BinaryValue != null ? o[attr].BinaryValue : throw new InvalidOperationException($"No {attr} at {uri}");
         }
     }

@@ -40,8 +40,8 @@ namespace pelvilia.cylarex.pkilib.ad
             .Select(f => (AdSchemaAttribute)f.GetValue(null)).ToDictionary(a => a.Name, StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// The schema's spelling of a name the caller typed; an unknown name keeps its spelling (the
-        /// directory answers with its own), or throws with failIfUnknown.
+        /// The schema's spelling of a name the caller typed; an unknown name keeps the typed spelling,
+        /// or throws with failIfUnknown.
         /// </summary>
         public static AdSchemaAttribute GetSchemaNameFor(string name, bool failIfUnknown)
         {
