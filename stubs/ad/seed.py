@@ -32,7 +32,7 @@ for name, flags in [('Corp Low Assurance', 2), ('Corp High Assurance', 2), ('Cor
 period = lambda days: b64(struct.pack('<q', -days * 864000000000))
 full = 'CCDCLCSWRPWPDTLOCRSDRCWDWO'
 eku = {'client': '1.3.6.1.5.5.7.3.2', 'email': '1.3.6.1.5.5.7.3.4', 'server': '1.3.6.1.5.5.7.3.1'}
-# cn, displayName, flags, name flag, enrollment flag, private key flag, key usage, key size, EKUs, enrollers
+# cn, displayName, flags, name/enrollment/private key flags, key usage and size, EKUs, enrollers
 for cn, dname, flags, nameflag, eflag, pflag, ku, size, ekus, who in [
         ('CorpUser', 'Corp User', 0x2023A, -0x5A000000, 0x29, 0x1010010, 0xA0, 2048, 'client email', 'DU'),
         ('CorpWebServer', 'Corp Web Server', 0x20241, 1, 0, 0x1010000, 0xA0, 2048, 'server', 'DC DA'),

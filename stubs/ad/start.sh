@@ -1,7 +1,6 @@
 #!/usr/bin/env bash
-# Stand-in for an Active Directory domain controller: a Samba AD DC for corp.example (dc1) on
-# loopback, provisioned once into run/, with this machine made a domain member (hosts line,
-# resolver, krb5.conf, Kerberos ticket of Administrator) and the PKI seed loaded once. Idempotent.
+# Stand-in for an AD domain controller: a Samba AD DC (corp.example, dc1) on loopback, provisioned
+# and seeded once into run/; makes this machine a member (hosts, resolver, krb5.conf, ticket).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 source "$here/../env.sh"
@@ -27,7 +26,7 @@ ps -o stat= -p "${pid:-0}" 2>/dev/null | grep -qv Z || samba -s "$run/etc/smb.co
 for i in $(seq 60); do
     ldapsearch -x -LLL -H ldap://127.0.0.1 -s base -b '' defaultNamingContext >/dev/null 2>&1 &&
         echo "$pass" | kinit Administrator@CORP.EXAMPLE >/dev/null 2>&1 && break
-    [ "$i" = 60 ] && { echo "Samba DC did not answer (see $run/samba.log, $run/provision.log)" >&2; exit 1; }
+    [ "$i" = 60 ] && { echo "Samba DC did not answer: see $run/*.log" >&2; exit 1; }
     sleep 1
 done
 if [ ! -f "$run/seeded" ]; then

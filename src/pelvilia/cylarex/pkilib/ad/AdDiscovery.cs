@@ -23,7 +23,7 @@ namespace pelvilia.cylarex.pkilib.ad
         private LdapConnection connection;
         private AdObject rootDse;
 
-        /// <summary>Empty settings count as unset; discovery goes through DNS whether dnsOnly is set or not.</summary>
+        /// <summary>Empty settings count as unset; discovery uses DNS, dnsOnly or not.</summary>
         public AdDiscovery(string domainController, string domain, bool userDomain, string site, bool dnsOnly)
         {
             static string N(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
@@ -92,7 +92,7 @@ namespace pelvilia.cylarex.pkilib.ad
             var page = new PageResultRequestControl(500);
             if (scope != SearchScope.Base) req.Controls.Add(page);
             if (attrs.Contains(AdSchema.nTSecurityDescriptor.Name, StringComparer.OrdinalIgnoreCase))
-                req.Controls.Add(new SecurityDescriptorFlagControl(System.DirectoryServices.Protocols.SecurityMasks.Dacl));
+                req.Controls.Add(new SecurityDescriptorFlagControl(SecurityMasks.Dacl));
             Dbg.log.Trace($"LDAP search {baseDn} {scope} {filter}");
             var res = new List<AdObject>();
             var refs = new List<Uri>();
@@ -127,7 +127,7 @@ namespace pelvilia.cylarex.pkilib.ad
         private static SearchScope Scope(string s, SearchScope none) =>
             s == "base" ? SearchScope.Base : s == "one" ? SearchScope.OneLevel : s == "sub" ? SearchScope.Subtree : none;
 
-        /// <summary>UTF-8 without control characters; binary values (SIDs, DER) fail that.</summary>
+        /// <summary>UTF-8 without control characters; binary values (SIDs, DER) are not.</summary>
         private static bool IsText(byte[] v)
         {
             try { return new UTF8Encoding(false, true).GetString(v).All(c => c >= ' ' || c == '\t' || c == '\r' || c == '\n'); }
@@ -176,12 +176,9 @@ namespace pelvilia.cylarex.pkilib.ad
         public MsSchemaVersions GetSchemaVersions(string exchDomainDn)
         {
             string schema = RootDse("schemaNamingContext");
-            return new MsSchemaVersions
-            {
-                AdSchemaVersion = Read(schema, "objectVersion"),
+            return new MsSchemaVersions { AdSchemaVersion = Read(schema, "objectVersion"),
                 ExchangeSchemaVersion = Read("CN=ms-Exch-Schema-Version-Pt," + schema, "rangeUpper"),
-                ExchangeSystemVersion = Read("CN=Microsoft Exchange System Objects," + (exchDomainDn ?? RootDse("defaultNamingContext")), "objectVersion"),
-            };
+                ExchangeSystemVersion = Read("CN=Microsoft Exchange System Objects," + (exchDomainDn ?? RootDse("defaultNamingContext")), "objectVersion") };
         }
 
         public IEnumerable<AdObject> FindAdObject(AdQuery q)

@@ -98,9 +98,7 @@ namespace pelvilia.cylarex.pkilib.ad
         public Guid ObjectType { get; set; }
         public Guid InheritedObjectType { get; set; }
         public bool IsInherited { get; set; }
-        public override string ToString()
-        {
-            return (Allow ? "Allow " : "Deny ") + Sid + " " + Rights + (ObjectType == Guid.Empty ? "" : " " + ObjectType) + (IsInherited ? " (inherited)" : "");
-        }
+        public override string ToString() =>
+            (Allow ? "Allow " : "Deny ") + Sid + " " + Rights + (ObjectType == Guid.Empty ? "" : " " + ObjectType) + (IsInherited ? " (inherited)" : "");
     }
 }
