@@ -101,7 +101,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                 q.ClearProperties();
                 q.AddProperties(Properties);
             }
-            else
+            else if (Table == "Cert")
                 q.AddProperties(defaultProperties);
             IEnumerable<AdcsDbRow> rows = null;
             try

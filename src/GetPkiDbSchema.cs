@@ -60,8 +60,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             }
             l.Debug("Connecting to " + cs);
             AdcsQuery q = new AdcsQuery(cs);
-            // Writes only the last row, not a schema listing.
-            WriteObject(q.GetLastRow());
+            WriteObject(q.GetSchema(), true);
         }
     }
 }

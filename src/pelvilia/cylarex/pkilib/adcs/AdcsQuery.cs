@@ -1,16 +1,27 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using CERTADMINLib;
+using pelvilia.cylarex.pkilib.ca;
+using pelvilia.cylarex.pkilib.common;
 
 namespace pelvilia.cylarex.pkilib.adcs
 {
     public static class AdcsTypes
     {
-        public enum ColumnType { Int, Date, Binary, String }
+        /// <summary>A column's type; the values are the CA's PROPTYPE_* codes.</summary>
+        public enum ColumnType { Int = 1, Date, Binary, String }
     }
 
     /// <summary>A filter on a CA database column.</summary>
     public class AdcsDbRestriction
     {
+        public int Column { get; set; }
+        public int SeekOperator { get; set; }
+        public object Value { get; set; }
     }
 
     /// <summary>One row of a CA database view.</summary>
@@ -21,25 +32,171 @@ namespace pelvilia.cylarex.pkilib.adcs
             public string Name { get; set; }
             public AdcsTypes.ColumnType Type { get; set; }
             public string Value { get; set; }
+            public override string ToString() => Name + ": " + Value;
         }
 
         public List<AdcsDbColumn> Columns { get; } = new List<AdcsDbColumn>();
     }
 
-    /// <summary>A query on a CA's database through the CA's view interface.</summary>
+    /// <summary>A column of the CA database schema, as the CA's view reports it.</summary>
+    public class AdcsDbSchemaColumn
+    {
+        public string Name { get; set; }
+        public string DisplayName { get; set; }
+        public AdcsTypes.ColumnType Type { get; set; }
+        public bool Indexed { get; set; }
+        public int MaxLength { get; set; }
+    }
+
+    /// <summary>
+    /// A query on a CA's database through the CA's view interface. Filters and columns are kept as
+    /// given and checked when the query opens; no columns chosen means all of the table's.
+    /// </summary>
     public class AdcsQuery
     {
-        public AdcsQuery(string config) { }
+        static readonly Dictionary<string, (int Id, string RowId)> tables = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Cert"] = (0, "RequestID"), ["Ext"] = (0x3000, "ExtensionRequestId"),
+            ["Attr"] = (0x4000, "AttributeRequestId"), ["Crl"] = (0x5000, "CRLRowId"),
+        };
+        // CVR_SEEK_* operators
+        static readonly Dictionary<string, int> ops = new() { ["=="] = 1, ["<"] = 2, ["<="] = 4, [">="] = 8, [">"] = 0x10 };
+
+        readonly string config;
+        (int Id, string RowId) table = tables["Cert"];
+        readonly List<string> props = new List<string>(), filters = new List<string>();
+        List<AdcsDbRestriction> restrictions;
+        List<int> cols;
+        bool skipRowId;
+
+        /// <summary>Fails at once when the CA's COM objects are missing or the CA is unreachable.</summary>
+        public AdcsQuery(string config) { this.config = config; View(); }
+
         public uint PageSize { get; set; }
         public bool IncludeFilterProperties { get; set; }
         public bool ExcludeDefaultProperties { get; set; }
-        public void SetTable(string table) => throw new NotImplementedException();
-        public void ClearRestrictions() => throw new NotImplementedException();
-        public void AddRestrictions(IEnumerable<string> filters) => throw new NotImplementedException();
-        public void ClearProperties() => throw new NotImplementedException();
-        public void AddProperties(IEnumerable<string> columns) => throw new NotImplementedException();
-        public void OpenQuery() => throw new NotImplementedException();
-        public IEnumerable<AdcsDbRow> GetAllRows() => throw new NotImplementedException();
-        public long GetLastRow() => throw new NotImplementedException();
+
+        public void SetTable(string table) => this.table = tables[table];
+        public void ClearRestrictions() => filters.Clear();
+        public void AddRestrictions(IEnumerable<string> filters) => this.filters.AddRange(filters);
+        public void ClearProperties() => props.Clear();
+        public void AddProperties(IEnumerable<string> columns) => props.AddRange(columns);
+
+        CCertView View()
+        {
+            var v = AdcsCertificateAuthority.Com(() => new CCertView());
+            v.OpenConnection(config);
+            v.SetTable(table.Id);
+            return v;
+        }
+
+        static int Index(CCertView v, string name)
+        {
+            try { return v.GetColumnIndex(0, name.Trim()); }
+            catch (COMException) { throw new InvalidColumnException(name); }
+        }
+
+        static List<AdcsDbSchemaColumn> Schema(CCertView v)
+        {
+            var res = new List<AdcsDbSchemaColumn>();
+            var e = v.EnumCertViewColumn(0);
+            while (e.Next() >= 0)
+                res.Add(new AdcsDbSchemaColumn { Name = e.GetName(), DisplayName = e.GetDisplayName(), Type = (AdcsTypes.ColumnType)e.GetType(), Indexed = e.IsIndexed() != 0, MaxLength = e.GetMaxLength() });
+            return res;
+        }
+
+        /// <summary>The columns of the table, as the CA's view reports them.</summary>
+        public List<AdcsDbSchemaColumn> GetSchema() => Schema(View());
+
+        /// <summary>Parses the filters (value typed by the column) and resolves the columns.</summary>
+        public void OpenQuery()
+        {
+            var v = View();
+            var schema = Schema(v);
+            restrictions = filters.Select(f =>
+            {
+                var m = Regex.Match(f, @"^([^<>=]+)(==|>=|<=|>|<)(.*)$");
+                if (!m.Success)
+                    throw new UserArgumentException("Invalid filter '" + f + "', use <column><op><value> with op ==, >, >=, <, <=");
+                int c = Index(v, m.Groups[1].Value);
+                string s = m.Groups[3].Value.Trim();
+                try
+                {
+                    var t = schema[c].Type;
+                    object val = t == AdcsTypes.ColumnType.Int ? int.Parse(s) : t == AdcsTypes.ColumnType.Date ? DateTime.Parse(s, CultureInfo.InvariantCulture) : s;
+                    return new AdcsDbRestriction { Column = c, SeekOperator = ops[m.Groups[2].Value], Value = val };
+                }
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+                {
+                    throw new UserArgumentException("Invalid value in filter '" + f + "': " + ex.Message);
+                }
+            }).ToList();
+            int id = Index(v, table.RowId);
+            var chosen = (props.Count > 0 ? props.Select(p => Index(v, p)) : Enumerable.Range(0, schema.Count)).ToList();
+            skipRowId = ExcludeDefaultProperties && !chosen.Contains(id);
+            cols = chosen.Concat(restrictions.Where(_ => IncludeFilterProperties).Select(r => r.Column)).Prepend(id).Distinct().ToList();
+        }
+
+        /// <summary>Opens a view of the columns (the first is the row id), sorted by the row id.</summary>
+        IEnumCERTVIEWROW Open(List<int> columns, int sort, params AdcsDbRestriction[] rs)
+        {
+            var v = View();
+            foreach (var r in rs)
+            {
+                object o = r.Value;
+                v.SetRestriction(r.Column, r.SeekOperator, r.Column == columns[0] ? sort : 0, ref o);
+            }
+            v.SetResultColumnCount(columns.Count);
+            columns.ForEach(v.SetResultColumn);
+            return v.OpenView();
+        }
+
+        /// <summary>
+        /// All rows, read in pages of PageSize: each page is a view reopened from the last row id
+        /// seen, skipping the rows with that id already read (Ext and Attr hold several per id).
+        /// </summary>
+        public IEnumerable<AdcsDbRow> GetAllRows()
+        {
+            var res = new List<AdcsDbRow>();
+            uint size = PageSize == 0 ? uint.MaxValue : PageSize, n;
+            int last = 0, seen = 0;
+            do
+            {
+                Dbg.log.Trace("Page from row id {0}, skipping {1}", last, seen);
+                var e = Open(cols, 1, restrictions.Append(new AdcsDbRestriction { Column = cols[0], SeekOperator = 8, Value = last }).ToArray());
+                e.Skip(seen);
+                for (n = 0; n < size && e.Next() >= 0; n++)
+                {
+                    var row = new AdcsDbRow();
+                    var c = e.EnumCertViewColumn();
+                    for (int i = 0; c.Next() >= 0; i++)
+                    {
+                        object o = c.GetValue(1); // CV_OUT_BASE64 for binary
+                        if (i == 0)
+                        {
+                            seen = (int)o == last ? seen + 1 : 1;
+                            last = (int)o;
+                            if (skipRowId)
+                                continue;
+                        }
+                        row.Columns.Add(new AdcsDbRow.AdcsDbColumn { Name = c.GetName(), Type = (AdcsTypes.ColumnType)c.GetType(), Value = o is DateTime d ? d.ToString("o") : Convert.ToString(o, CultureInfo.InvariantCulture) });
+                    }
+                    res.Add(row);
+                }
+            } while (n == size);
+            return res;
+        }
+
+        /// <summary>The table's highest row id, 0 for an empty table.</summary>
+        public long GetLastRow()
+        {
+            int id = Index(View(), table.RowId);
+            var e = Open(new List<int> { id }, 2, new AdcsDbRestriction { Column = id, SeekOperator = 0x10, Value = 0 });
+            if (e.Next() < 0)
+                return 0;
+            var c = e.EnumCertViewColumn();
+            c.Next();
+            return Convert.ToInt64(c.GetValue(0));
+        }
     }
 }

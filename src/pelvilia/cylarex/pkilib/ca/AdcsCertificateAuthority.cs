@@ -1,4 +1,8 @@
 using System;
+using System.Runtime.InteropServices;
+using CERTADMINLib;
+using CERTCLILib;
+using pelvilia.cylarex.pkilib.common;
 
 namespace pelvilia.cylarex.pkilib.ca
 {
@@ -7,6 +11,12 @@ namespace pelvilia.cylarex.pkilib.ca
     public enum CaUserRole
     {
         None = 0,
+        Admin = 1,
+        Officer = 2,
+        Auditor = 4,
+        Operator = 8,
+        Read = 0x100,
+        Enroll = 0x200,
     }
 
     /// <summary>A CA AD publishes.</summary>
@@ -20,9 +30,44 @@ namespace pelvilia.cylarex.pkilib.ca
     {
         public AdcsCertificateAuthority(string configString) { ConfigString = configString; }
         public string ConfigString { get; }
-        public CaUserRole GetCurrentUserRoles() => throw new NotImplementedException();
-        public bool CaPing() => throw new NotImplementedException();
-        /// <summary>The config string of a CA on this machine, else empty.</summary>
-        public static string GetLocalConfigString() => throw new NotImplementedException();
+
+        /// <summary>Creates a CA COM object; a class that is not registered means certadm is missing.</summary>
+        internal static T Com<T>(Func<T> create)
+        {
+            try { return create(); }
+            catch (COMException ex) when (ex.HResult == unchecked((int)0x80040154))
+            {
+                throw new CertAdminComNotInstalledException("The CA administration COM objects are not installed: " + ex.Message, ex);
+            }
+        }
+
+        public CaUserRole GetCurrentUserRoles() => (CaUserRole)Com(() => new CCertAdmin()).GetMyRoles(ConfigString);
+
+        /// <summary>True when the CA answers a query for its name (CR_PROP_CANAME).</summary>
+        public bool CaPing()
+        {
+            var admin = Com(() => new CCertAdmin());
+            try
+            {
+                admin.GetCAProperty(ConfigString, 6, 0, 4, 0);
+                return true;
+            }
+            catch (COMException ex)
+            {
+                Dbg.log.Debug("CA " + ConfigString + " does not answer: " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>The config string of a CA on this machine (CC_LOCALCONFIG), else empty.</summary>
+        public static string GetLocalConfigString()
+        {
+            try { return Com(() => new CCertConfig()).GetConfig(3) ?? ""; }
+            catch (Exception ex)
+            {
+                Dbg.log.Debug("No local CA: " + ex.Message);
+                return "";
+            }
+        }
     }
 }
