@@ -13,7 +13,7 @@ using CERTADMINLib;
 
 namespace CERTADMINLib
 {
-    public record Col(int Index, string Name, int Type, int Len, bool Indexed, string Display);
+    internal record Col(int Index, string Name, int Type, int Len, bool Indexed, string Display);
 
     internal static class Db
     {
@@ -104,18 +104,24 @@ namespace CERTADMINLib
     }
 
     /// <summary>The rows of an opened view.</summary>
-    public class IEnumCERTVIEWROW(List<object[]> rows, List<Col> cols)
+    public class IEnumCERTVIEWROW
     {
+        readonly List<object[]> rows;
+        readonly List<Col> cols;
         int i = -1;
+        internal IEnumCERTVIEWROW(List<object[]> rows, List<Col> cols) => (this.rows, this.cols) = (rows, cols);
         public int Next() => ++i < rows.Count ? i : -1;
         public void Skip(int celt) => i += celt;
         public IEnumCERTVIEWCOLUMN EnumCertViewColumn() => new IEnumCERTVIEWCOLUMN(cols, rows[i]);
     }
 
     /// <summary>The columns of the schema or of a row, with their values.</summary>
-    public class IEnumCERTVIEWCOLUMN(List<Col> cols, object[] row)
+    public class IEnumCERTVIEWCOLUMN
     {
+        readonly List<Col> cols;
+        readonly object[] row;
         int i = -1;
+        internal IEnumCERTVIEWCOLUMN(List<Col> cols, object[] row) => (this.cols, this.row) = (cols, row);
         public int Next() => ++i < cols.Count ? i : -1;
         public string GetName() => cols[i].Name;
         public string GetDisplayName() => cols[i].Display;
