@@ -70,6 +70,8 @@ namespace pelvilia.cylarex.pkiclient.ps
 			{
 				if (col.Name == "Request.RequestID")
 					continue;
+                if (col.Name == "Request.RevokedReason")
+                    Console.WriteLine("Col:" + col.Name);
                 // Dots are replaced so the names work as PowerShell properties without quoting,
                 // e.g. "Request.Disposition" becomes "Request_Disposition".
                 string name = col.Name.Replace('.', '_');
