@@ -61,6 +61,16 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
         protected override void ProcessRecord()
         {
             pkilib.PkiManager pm = pkilib.PkiManager.GetManager();
+            // The AD fallback below looks for the CA in the domain these parameters name.
+            pm.UserDomain = false;
+            pm.Domain = null;
+            pm.DomainController = null;
+            if (!string.IsNullOrWhiteSpace(DomainController))
+                pm.DomainController = DomainController;
+            else if (!string.IsNullOrWhiteSpace(Domain))
+                pm.Domain = Domain;
+            else
+                pm.UserDomain = UserDomain;
             string cs = ConfigString;
             if (string.IsNullOrWhiteSpace(cs))
             {

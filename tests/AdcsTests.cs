@@ -63,6 +63,14 @@ Test-ZPkiAdcsOnline -ConfigString 'dc1.corp.example\Other CA'");
         }
 
         [Fact]
+        public void LastRowIdLooksForTheCaInTheDomainItNames()
+        {
+            var r = Ps.Run("Get-ZPkiAdRootDse -DomainController nosuch.corp.example; Get-ZPkiDbLastRowId -DomainController dc1.corp.example");
+            Assert.Equal("6", r.Text);
+            Assert.Contains(r.Warnings, w => w.EndsWith(@"dc1.corp.example\Corp Issuing CA"));
+        }
+
+        [Fact]
         public void BadArgumentsMissingComAndLocalCaFallback()
         {
             var tmp = Ps.TempDir();
