@@ -126,7 +126,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             }
             catch (Exception ex)
             { l.Exception(ex, "Query failed: " + ex.Message); }
-            WriteObject(rows, true);
+            WriteObject(System.Linq.Enumerable.Select(rows ?? new List<AdcsDbRow>(), r => r.ToPsObject()), true);
         }
     }
 }

@@ -6,7 +6,7 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
     /// <summary>The CA cmdlets against the stand-in CA (stubs/certadm) and the AD DC publishing it.</summary>
     public class AdcsTests
     {
-        const string Cs = @"$cs = 'dc1.corp.example\Corp Issuing CA'; function ids { process { $_.Columns[0].Value } }
+        const string Cs = @"$cs = 'dc1.corp.example\Corp Issuing CA'; function ids { process { $_.InnerObject.Columns[0].Value } }
 ";
 
         static string[] Lines(string script)
@@ -23,18 +23,19 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
             {
                 "1,2,3,4,5,6", "RequestID,Request.Disposition,Request.RequesterName,CommonName,NotBefore,NotAfter,SerialNumber",
                 "1,2,6", "3,4", "3,6", "RequestID,SerialNumber,NotAfter,Request.Disposition:3,5a0000000319d3bd3c,2025-02-03T09:50:00.0000000Z,21",
-                "1,1,2,2,3,6,6", "1,1,2,2,3,6,6", "1,2,3,4,5,6",
+                "1,1,2,2,3,6,6", "1,1,2,2,3,6,6", "1,2,3,4,5,6", "X509v3 Key Usage True True",
             }, Lines(@"
 (Get-ZPkiDbRow -ConfigString $cs | ids) -join ','
-(Get-ZPkiDbRow -ConfigString $cs)[0].Columns.Name -join ','
+(Get-ZPkiDbRow -ConfigString $cs)[0].InnerObject.Columns.Name -join ','
 (Get-ZPkiDbRow -ConfigString $cs -Filters 'Request.Disposition==20' | ids) -join ','
 (Get-ZPkiDbRow -ConfigString $cs -Filters 'RequestID>2', 'RequestID<=4' | ids) -join ','
 (Get-ZPkiDbRow -ConfigString $cs -Filters 'NotAfter>2025-02-02' | ids) -join ','
-$c = (Get-ZPkiDbRow -ConfigString $cs -Properties SerialNumber, NotAfter -Filters 'Request.Disposition==21').Columns
+$c = (Get-ZPkiDbRow -ConfigString $cs -Properties SerialNumber, NotAfter -Filters 'Request.Disposition==21').InnerObject.Columns
 ($c.Name -join ',') + ':' + ($c.Value -join ',')
 (Get-ZPkiDbRow -ConfigString $cs -Table Ext | ids) -join ','
 (Get-ZPkiDbRow -ConfigString $cs -Table Ext -PageSize 1 | ids) -join ','
-(Get-ZPkiDbRow -ConfigString $cs -PageSize 2 | ids) -join ','"));
+(Get-ZPkiDbRow -ConfigString $cs -PageSize 2 | ids) -join ','
+$e = (Get-ZPkiDbRow -ConfigString $cs -Table Ext)[0]; ""$($e.ExtensionFriendlyName) $($e.ExtensionFlags -is [long]) $((Get-ZPkiDbRow -ConfigString $cs)[0].NotAfter -is [datetime])"""));
         }
 
         [Fact]
