@@ -25,9 +25,7 @@ namespace pelvilia.cylarex.pkilib.adcs
         {
             if (broad == null)
             {
-                byte[] b = ad.GetAdDomain()["objectSid"].BinaryValue;
-                string dom = "S-1-" + b.Skip(2).Take(6).Aggregate(0L, (a, x) => a * 256 + x)
-                    + string.Concat(Enumerable.Range(0, b[1]).Select(i => "-" + BitConverter.ToUInt32(b, 8 + 4 * i)));
+                string dom = AdObject.SidToString(ad.GetAdDomain()["objectSid"].BinaryValue, 0);
                 broad = new Dictionary<string, string> { ["S-1-1-0"] = "Everyone", ["S-1-5-11"] = "Authenticated Users",
                     [dom + "-513"] = "Domain Users", [dom + "-515"] = "Domain Computers" };
             }
