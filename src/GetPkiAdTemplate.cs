@@ -82,19 +82,18 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             // the templates the named CA publishes.
             Dbg.log = l;
             bool pub = _includePubl || !string.IsNullOrWhiteSpace(PublishedBy);
-            Func<IEnumerable<pkilib.cert.ICertTemplate>, IEnumerable<pkilib.cert.ICertTemplate>> f = ts => string.IsNullOrWhiteSpace(PublishedBy) ? ts : ts.Where(t => t.PublishingCAs.Contains(PublishedBy, StringComparer.OrdinalIgnoreCase));
             try {
                 if (!string.IsNullOrWhiteSpace(Name)) {
-                    WriteObject(f(pm.GetTemplates(Name, pub)), true);
+                    WriteObject(FilterPublishedBy(pm.GetTemplates(Name, pub)), true);
                     return;
                 } else if (!string.IsNullOrWhiteSpace(Oid)) {
                     // Builds an Oid from the text and compares by dotted value, skipping templates
                     // that have no OID. This loads all templates and filters on the client.
                     var o = new Oid(Oid);
-                    WriteObject(f(pm.GetTemplates("", pub)).Where(t => t.TemplateOid != null && t.TemplateOid.Value == o.Value), true);
+                    WriteObject(FilterPublishedBy(pm.GetTemplates("", pub)).Where(t => t.TemplateOid != null && t.TemplateOid.Value == o.Value), true);
                     return;
                 } else {
-                    WriteObject(f(pm.GetTemplates("", pub)), true);
+                    WriteObject(FilterPublishedBy(pm.GetTemplates("", pub)), true);
                     return;
                 }
 
@@ -103,6 +102,16 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                 // output.
                 l.ExceptionWarn(ex, "Error getting AD templates: " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Keeps the templates that the CA named by PublishedBy publishes; all of them when it is not set.
+        /// </summary>
+        private IEnumerable<pkilib.cert.ICertTemplate> FilterPublishedBy(IEnumerable<pkilib.cert.ICertTemplate> templates)
+        {
+            if (string.IsNullOrWhiteSpace(PublishedBy))
+                return templates;
+            return templates.Where(t => t.PublishingCAs.Contains(PublishedBy, StringComparer.OrdinalIgnoreCase));
         }
 
     }

@@ -126,7 +126,13 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             }
             catch (Exception ex)
             { l.Exception(ex, "Query failed: " + ex.Message); }
-            WriteObject(System.Linq.Enumerable.Select(rows ?? new List<AdcsDbRow>(), r => r.ToPsObject()), true);
+            if (rows != null)
+            {
+                foreach (AdcsDbRow row in rows)
+                {
+                    WriteObject(row.ToPsObject());
+                }
+            }
         }
     }
 }

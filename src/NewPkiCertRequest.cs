@@ -109,9 +109,21 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             if (!string.IsNullOrWhiteSpace(Subject)) {
                 req.Subject = Subject;
             }
-            req.KeyAlg = KeyAlg; req.KeySize = KeySize; req.Hash = Hash; req.SANs = SANs;
-            req.Template = t; req.EnforceTemplate = EnforceTemplate; req.CryptoProvider = CryptoProvider;
-            try { req.Generate(); } catch (UserArgumentException ex) { l.ErrArgumentTerminate(ex.Message); }
+            req.KeyAlg = KeyAlg;
+            req.KeySize = KeySize;
+            req.Hash = Hash;
+            req.SANs = SANs;
+            req.Template = t;
+            req.EnforceTemplate = EnforceTemplate;
+            req.CryptoProvider = CryptoProvider;
+            try
+            {
+                req.Generate();
+            }
+            catch (UserArgumentException ex)
+            {
+                l.ErrArgumentTerminate(ex.Message);
+            }
             WriteObject(req);
         }
     }

@@ -79,6 +79,7 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
             var d = Ps.TempDir();
             File.WriteAllText(Path.Combine(d, "ca.crl.pem"), PemEncoding.WriteString("X509 CRL", CrlDer));
             File.WriteAllText(Path.Combine(d, "empty.crl"), "");
+            File.WriteAllBytes(Path.Combine(d, "ca.crl"), CrlDer);
             int port = Serve(async s =>
             {
                 await s.ReadAsync(new byte[4096]);
@@ -86,11 +87,12 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
             });
             var r = Ps.Run("$c = Get-ZPkiCrl -Path ./ca.crl.pem -SaveToFile a.crl; $c.CrlNumber; $c.RevokedCertificates | % { \"$($_.SerialNumber) $($_.Reason)\" }; " +
                 $"Get-ZPkiCrl ./ca.crl.pem -SaveToFile a.crl | Out-Null; Get-ZPkiCrl -Uri http://127.0.0.1:{port}/ca.crl -SaveToFile b.crl | Out-Null; " +
-                "Get-ZPkiCrl ./empty.crl | Out-Null", d);
-            Assert.Equal(new[] { "7", "0A1B2C KeyCompromise", "01F4 " }, r.Out.Select(o => o.ToString()));
+                "Get-ZPkiCrl ./empty.crl | Out-Null; (Get-Content ./ca.crl -AsByteStream | Get-ZPkiCrl -SaveToFile c.crl).CrlNumber", d);
+            Assert.Equal(new[] { "7", "0A1B2C KeyCompromise", "01F4 ", "7" }, r.Out.Select(o => o.ToString()));
             Assert.Equal(CrlDer, File.ReadAllBytes(Path.Combine(d, "a.crl")));
             Assert.Contains(r.Warnings, w => w.Contains("exists"));
             Assert.Equal(CrlDer, File.ReadAllBytes(Path.Combine(d, "b.crl")));
+            Assert.Equal(CrlDer, File.ReadAllBytes(Path.Combine(d, "c.crl")));
             Assert.Contains(r.Errors, e => e.Contains("No CRL data"));
         }
 
