@@ -1,5 +1,6 @@
 using System.Formats.Asn1;
 using System.Linq;
+using System.Management.Automation;
 using System.Security.Cryptography;
 using Xunit;
 using System.Security.Cryptography.X509Certificates;
@@ -41,13 +42,22 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
         public void RiskRanksVulnerableAboveAdminOnly()
         {
             var t = Ps.Run("Get-ZPkiAdTemplateRiskScore").Out.ToDictionary(o => o.Properties["Name"].Value.ToString(), o => o);
-            int S(string n) => (int)t[n].Properties["RiskScore"].Value;
-            string F(string n) => string.Join(";", (System.Collections.Generic.List<string>)t[n].Properties["RiskFindings"].Value);
-            Assert.True(S("CorpVulnerable") > S("CorpUser") && S("CorpUser") > S("CorpAdminOnly"));
-            Assert.Contains("Enrollee supplies the subject", F("CorpVulnerable"));
-            Assert.Contains("Domain Users can enroll", F("CorpVulnerable"));
-            Assert.Contains("Published by no CA", F("CorpAdminOnly"));
-            Assert.DoesNotContain("can enroll", F("CorpAdminOnly"));
+            Assert.True(Score(t["CorpVulnerable"]) > Score(t["CorpUser"]) && Score(t["CorpUser"]) > Score(t["CorpAdminOnly"]));
+            Assert.Contains("Enrollee supplies the subject", Findings(t["CorpVulnerable"]));
+            Assert.Contains("Domain Users can enroll", Findings(t["CorpVulnerable"]));
+            Assert.Contains("[+1] Published by Corp Issuing CA", Findings(t["CorpVulnerable"]));
+            Assert.DoesNotContain("can enroll", Findings(t["CorpAdminOnly"]));
+            Assert.DoesNotContain("Published by", Findings(t["CorpAdminOnly"]));
+        }
+
+        private static int Score(PSObject template)
+        {
+            return (int)template.Properties["RiskScore"].Value;
+        }
+
+        private static string Findings(PSObject template)
+        {
+            return string.Join(";", (System.Collections.Generic.List<string>)template.Properties["RiskFindings"].Value);
         }
     }
 }

@@ -37,35 +37,35 @@ namespace pelvilia.cylarex.pkilib
             }
             Dbg.log.Debug("Generating {0} {1} key in memory (provider [{2}] recorded only)", KeyAlg, KeySize, CryptoProvider);
             var hash = new HashAlgorithmName(Hash.ToUpperInvariant());
-            var gen = new SignatureGenerator(KeyAlg.ToUpperInvariant() switch
-            {
-                "ECC" => ECDsa.Create(KeySize switch
-                {
-                    256 => ECCurve.NamedCurves.nistP256,
-                    384 => ECCurve.NamedCurves.nistP384,
-                    521 => ECCurve.NamedCurves.nistP521,
-                    _ => throw new UserArgumentException("ECC KeySize must be 256, 384 or 521")
-                }),
-                "DSA" => DSA.Create(KeySize),
-                _ => RSA.Create(KeySize),
-            });
+            var gen = new SignatureGenerator(CreateKey());
             System.Security.Cryptography.X509Certificates.CertificateRequest req;
             var san = new SubjectAlternativeNameBuilder();
             try
             {
-                req = new(new X500DistinguishedName(Subject ?? ""), gen.PublicKey, hash);
+                req = new System.Security.Cryptography.X509Certificates.CertificateRequest(new X500DistinguishedName(Subject ?? ""), gen.PublicKey, hash);
                 foreach (var s in SANs ?? new string[0])
                 {
                     int i = s.IndexOf(':');
                     string v = s.Substring(i + 1);
                     switch (i < 0 ? "" : s.Substring(0, i).ToUpperInvariant())
                     {
-                        case "DNS": san.AddDnsName(v); break;
-                        case "UPN": san.AddUserPrincipalName(v); break;
-                        case "EMAIL": san.AddEmailAddress(v); break;
-                        case "IP": san.AddIpAddress(IPAddress.Parse(v)); break;
-                        case "URI": san.AddUri(new Uri(v)); break;
-                        default: throw new UserArgumentException("Invalid SAN [" + s + "]: use DNS:, UPN:, EMAIL:, IP: or URI:");
+                        case "DNS":
+                            san.AddDnsName(v);
+                            break;
+                        case "UPN":
+                            san.AddUserPrincipalName(v);
+                            break;
+                        case "EMAIL":
+                            san.AddEmailAddress(v);
+                            break;
+                        case "IP":
+                            san.AddIpAddress(IPAddress.Parse(v));
+                            break;
+                        case "URI":
+                            san.AddUri(new Uri(v));
+                            break;
+                        default:
+                            throw new UserArgumentException("Invalid SAN [" + s + "]: use DNS:, UPN:, EMAIL:, IP: or URI:");
                     }
                 }
             }
@@ -73,23 +73,65 @@ namespace pelvilia.cylarex.pkilib
             {
                 throw new UserArgumentException("Invalid Subject or SAN: " + e.Message);
             }
-            if (SANs?.Length > 0)
+            if (SANs != null && SANs.Length > 0)
                 req.CertificateExtensions.Add(san.Build());
             if (Template != null)
             {
                 var w = new AsnWriter(AsnEncodingRules.DER);
+                string extensionOid;
                 if (Template.TemplateOid == null)
+                {
+                    // szOID_ENROLL_CERTTYPE_EXTENSION: the template's name
+                    extensionOid = "1.3.6.1.4.1.311.20.2";
                     w.WriteCharacterString(UniversalTagNumber.BMPString, Template.Name);
+                }
                 else
+                {
+                    // szOID_CERTIFICATE_TEMPLATE: the template's OID and version
+                    extensionOid = "1.3.6.1.4.1.311.21.7";
                     using (w.PushSequence())
                     {
                         w.WriteObjectIdentifier(Template.TemplateOid.Value);
                         w.WriteInteger(Template.MajorVersion);
                         w.WriteInteger(Template.MinorVersion);
                     }
-                req.CertificateExtensions.Add(new X509Extension(Template.TemplateOid == null ? "1.3.6.1.4.1.311.20.2" : "1.3.6.1.4.1.311.21.7", w.Encode(), false));
+                }
+                req.CertificateExtensions.Add(new X509Extension(extensionOid, w.Encode(), false));
             }
             Pem = req.CreateSigningRequestPem(gen);
+        }
+
+        /// <summary>
+        /// Makes a new in-memory key of KeyAlg and KeySize; any KeyAlg other than ECC or DSA makes
+        /// an RSA key.
+        /// </summary>
+        private AsymmetricAlgorithm CreateKey()
+        {
+            switch (KeyAlg.ToUpperInvariant())
+            {
+                case "ECC":
+                    return ECDsa.Create(GetEccCurve());
+                case "DSA":
+                    return DSA.Create(KeySize);
+                default:
+                    return RSA.Create(KeySize);
+            }
+        }
+
+        /// <summary>The NIST curve of KeySize bits; other sizes throw UserArgumentException.</summary>
+        private ECCurve GetEccCurve()
+        {
+            switch (KeySize)
+            {
+                case 256:
+                    return ECCurve.NamedCurves.nistP256;
+                case 384:
+                    return ECCurve.NamedCurves.nistP384;
+                case 521:
+                    return ECCurve.NamedCurves.nistP521;
+                default:
+                    throw new UserArgumentException("ECC KeySize must be 256, 384 or 521");
+            }
         }
     }
 }

@@ -19,7 +19,10 @@ namespace pelvilia.cylarex.pkilib
     {
         private static readonly PkiManager manager = new PkiManager();
 
-        public static PkiManager GetManager() { return manager; }
+        public static PkiManager GetManager()
+        {
+            return manager;
+        }
 
         public bool UserDomain { get; set; }
         public string Domain { get; set; }
@@ -28,9 +31,15 @@ namespace pelvilia.cylarex.pkilib
         public bool UseAdRpc { get; set; }
         public bool UseDnsOnly { get; set; }
 
-        public IAdDiscovery GetAdDiscovery() { return GetAdDiscovery(UseAdRpc, UseDnsOnly); }
+        public IAdDiscovery GetAdDiscovery()
+        {
+            return GetAdDiscovery(UseAdRpc, UseDnsOnly);
+        }
 
-        public IAdDiscovery GetAdDiscovery(bool rpc) { return GetAdDiscovery(rpc, UseDnsOnly); }
+        public IAdDiscovery GetAdDiscovery(bool rpc)
+        {
+            return GetAdDiscovery(rpc, UseDnsOnly);
+        }
 
         /// <summary>
         /// Returns a discovery for the current target. It connects when a query first needs the

@@ -4,7 +4,6 @@ using System.DirectoryServices.Protocols;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Text;
 using DnsClient;
 using pelvilia.cylarex.pkilib.cert;
@@ -18,7 +17,9 @@ namespace pelvilia.cylarex.pkilib.ad
     /// </summary>
     public class AdDiscovery : IAdDiscovery
     {
-        private readonly string domainController, domain, site;
+        private readonly string domainController;
+        private readonly string domain;
+        private readonly string site;
         private readonly bool userDomain;
         private LdapConnection connection;
         private AdObject rootDse;
@@ -26,21 +27,45 @@ namespace pelvilia.cylarex.pkilib.ad
         /// <summary>Empty settings count as unset; discovery uses DNS, dnsOnly or not.</summary>
         public AdDiscovery(string domainController, string domain, bool userDomain, string site, bool dnsOnly)
         {
-            static string N(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
-            (this.domainController, this.domain, this.userDomain, this.site) = (N(domainController), N(domain), userDomain, N(site));
+            this.domainController = NullIfEmpty(domainController);
+            this.domain = NullIfEmpty(domain);
+            this.userDomain = userDomain;
+            this.site = NullIfEmpty(site);
         }
 
-        private LdapConnection Connection => connection ??= Connect();
+        private static string NullIfEmpty(string s)
+        {
+            if (string.IsNullOrWhiteSpace(s))
+                return null;
+            return s;
+        }
+
+        private LdapConnection Connection
+        {
+            get
+            {
+                if (connection == null)
+                    connection = Connect();
+                return connection;
+            }
+        }
 
         private LdapConnection Connect()
         {
-            var (host, port) = domainController != null ? (domainController, 389) : FindDc();
+            string host;
+            int port;
+            if (domainController != null)
+            {
+                host = domainController;
+                port = 389;
+            }
+            else
+            {
+                host = FindDc(out port);
+            }
             Dbg.log.Debug($"LDAP to {host}:{port}");
             try
             {
-                // A quick TCP probe, so an unreachable DC fails in seconds.
-                using (var tcp = new TcpClient())
-                    if (!tcp.ConnectAsync(host, port).Wait(5000)) throw new TimeoutException("no answer in 5 s");
                 var c = new LdapConnection(new LdapDirectoryIdentifier(host, port), null, AuthType.Negotiate) { Timeout = TimeSpan.FromSeconds(30) };
                 c.SessionOptions.ProtocolVersion = 3;
                 c.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
@@ -49,25 +74,46 @@ namespace pelvilia.cylarex.pkilib.ad
             }
             catch (Exception ex)
             {
-                throw new ConnectionException($"Cannot connect to domain controller {host}: {(ex as AggregateException)?.InnerException.Message ?? ex.Message}", ex);
+                throw new ConnectionException($"Cannot connect to domain controller {host}: {ex.Message}", ex);
             }
         }
 
-        /// <summary>A DC of the target domain (in the site, if one is given) from its SRV records.</summary>
-        private (string, int) FindDc()
+        /// <summary>
+        /// The host name of a DC of the target domain (in the site, if one is given) from its SRV
+        /// records; its LDAP port goes to port.
+        /// </summary>
+        private string FindDc(out int port)
         {
-            string d = domain ?? (userDomain ? Environment.GetEnvironmentVariable("USERDNSDOMAIN") : null) ?? ComputerDomain();
-            if (string.IsNullOrEmpty(d)) throw new ConnectionException("No domain found: give a domain or a domain controller");
-            foreach (var name in new[] { $"_ldap._tcp.{site}._sites.dc._msdcs.{d}", $"_ldap._tcp.dc._msdcs.{d}" }.Skip(site == null ? 1 : 0))
+            port = 0;
+            string d = domain;
+            if (d == null && userDomain)
+                d = Environment.GetEnvironmentVariable("USERDNSDOMAIN");
+            if (d == null)
+                d = ComputerDomain();
+            if (string.IsNullOrEmpty(d))
+                throw new ConnectionException("No domain found: give a domain or a domain controller");
+            // The site's records first, when a site is given.
+            var names = new List<string>();
+            if (site != null)
+                names.Add($"_ldap._tcp.{site}._sites.dc._msdcs.{d}");
+            names.Add($"_ldap._tcp.dc._msdcs.{d}");
+            foreach (var name in names)
             {
                 Dbg.log.Debug("DNS SRV " + name);
                 try
                 {
                     var srv = new LookupClient(new LookupClientOptions { Timeout = TimeSpan.FromSeconds(3) }).Query(name, QueryType.SRV)
                         .Answers.SrvRecords().OrderBy(r => r.Priority).ThenByDescending(r => r.Weight).FirstOrDefault();
-                    if (srv != null) return (srv.Target.Value.TrimEnd('.'), srv.Port);
+                    if (srv != null)
+                    {
+                        port = srv.Port;
+                        return srv.Target.Value.TrimEnd('.');
+                    }
                 }
-                catch (DnsResponseException ex) { throw new ConnectionException($"DNS lookup of {name} failed: {ex.Message}", ex); }
+                catch (DnsResponseException ex)
+                {
+                    throw new ConnectionException($"DNS lookup of {name} failed: {ex.Message}", ex);
+                }
             }
             throw new ConnectionException("No domain controller found in DNS for domain " + d);
         }
@@ -90,7 +136,8 @@ namespace pelvilia.cylarex.pkilib.ad
         {
             var req = new SearchRequest(baseDn, filter, scope, attrs.Length == 0 ? null : attrs);
             var page = new PageResultRequestControl(500);
-            if (scope != SearchScope.Base) req.Controls.Add(page);
+            if (scope != SearchScope.Base)
+                req.Controls.Add(page);
             if (attrs.Contains(AdSchema.nTSecurityDescriptor.Name, StringComparer.OrdinalIgnoreCase))
                 req.Controls.Add(new SecurityDescriptorFlagControl(SecurityMasks.Dacl));
             Dbg.log.Trace($"LDAP search {baseDn} {scope} {filter}");
@@ -105,33 +152,67 @@ namespace pelvilia.cylarex.pkilib.ad
                     var o = new AdObject { DistinguishedName = e.DistinguishedName };
                     foreach (DirectoryAttribute d in e.Attributes.Values)
                     {
-                        var a = o[d.Name] = new AdAttribute { SchemaName = new AdSchemaAttribute(d.Name) };
+                        var a = new AdAttribute { SchemaName = new AdSchemaAttribute(d.Name) };
+                        o[d.Name] = a;
                         foreach (byte[] v in d.GetValues(typeof(byte[])))
-                            if (IsText(v)) a.Values.Add(Encoding.UTF8.GetString(v));
-                            else a.BinaryValues.Add(v);
+                        {
+                            if (IsText(v))
+                                a.Values.Add(Encoding.UTF8.GetString(v));
+                            else
+                                a.BinaryValues.Add(v);
+                        }
                     }
                     res.Add(o);
                 }
                 refs.AddRange(resp.References.Cast<SearchResultReference>().SelectMany(r => r.Reference));
-                page.Cookie = cookie = resp.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
-            } while (cookie?.Length > 0);
+                cookie = resp.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
+                page.Cookie = cookie;
+            } while (cookie != null && cookie.Length > 0);
             foreach (var u in refs)
-                try { res.AddRange(Search(Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/')), filter, Scope(UriParts(u)[1], scope), attrs)); }
-                catch (DirectoryException ex) { Dbg.log.Debug("Skipped reference {0}: {1}", u, ex.Message); }
+            {
+                try
+                {
+                    string refBase = Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/'));
+                    SearchScope refScope = Scope(UriParts(u)[1], scope);
+                    res.AddRange(Search(refBase, filter, refScope, attrs));
+                }
+                catch (DirectoryException ex)
+                {
+                    Dbg.log.Debug("Skipped reference {0}: {1}", u, ex.Message);
+                }
+            }
             return res;
         }
 
         /// <summary>The attribute, scope and filter of an LDAP URL, "" where absent.</summary>
-        private static string[] UriParts(Uri u) => Uri.UnescapeDataString(u.Query).Split('?').Skip(1).Concat(new[] { "", "", "" }).ToArray();
+        private static string[] UriParts(Uri u)
+        {
+            return Uri.UnescapeDataString(u.Query).Split('?').Skip(1).Concat(new[] { "", "", "" }).ToArray();
+        }
 
-        private static SearchScope Scope(string s, SearchScope none) =>
-            s == "base" ? SearchScope.Base : s == "one" ? SearchScope.OneLevel : s == "sub" ? SearchScope.Subtree : none;
+        /// <summary>The scope an LDAP URL names ("base", "one", "sub"), else none.</summary>
+        private static SearchScope Scope(string s, SearchScope none)
+        {
+            if (s == "base")
+                return SearchScope.Base;
+            if (s == "one")
+                return SearchScope.OneLevel;
+            if (s == "sub")
+                return SearchScope.Subtree;
+            return none;
+        }
 
         /// <summary>UTF-8 without control characters; binary values (SIDs, DER) are not.</summary>
         private static bool IsText(byte[] v)
         {
-            try { return new UTF8Encoding(false, true).GetString(v).All(c => c >= ' ' || c == '\t' || c == '\r' || c == '\n'); }
-            catch (ArgumentException) { return false; }
+            try
+            {
+                return new UTF8Encoding(false, true).GetString(v).All(c => c >= ' ' || c == '\t' || c == '\r' || c == '\n');
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         private AdObject Base(string dn, params string[] attrs) => Search(dn, "(objectClass=*)", SearchScope.Base, attrs).First();
@@ -139,8 +220,17 @@ namespace pelvilia.cylarex.pkilib.ad
         /// <summary>An attribute's first value on one object, null if either is absent.</summary>
         private string Read(string dn, string attr)
         {
-            try { var o = Base(dn, attr); return o.ContainsKey(attr) ? o[attr].Value : null; }
-            catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NoSuchObject) { return null; }
+            try
+            {
+                var o = Base(dn, attr);
+                if (o.ContainsKey(attr))
+                    return o[attr].Value;
+                return null;
+            }
+            catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NoSuchObject)
+            {
+                return null;
+            }
         }
 
         private string RootDse(string name) => GetAdRootDse()[name].Value;
@@ -149,7 +239,12 @@ namespace pelvilia.cylarex.pkilib.ad
 
         public string PkiContainerOid => "CN=OID," + PkiContainer;
 
-        public AdObject GetAdRootDse() => rootDse ??= Base("");
+        public AdObject GetAdRootDse()
+        {
+            if (rootDse == null)
+                rootDse = Base("");
+            return rootDse;
+        }
 
         public AdObject GetAdDomain() => Base(RootDse("defaultNamingContext"));
 
@@ -158,17 +253,19 @@ namespace pelvilia.cylarex.pkilib.ad
         {
             var f = new AdObject { DistinguishedName = "CN=Partitions," + RootDse("configurationNamingContext") };
             var refs = Search(f.DistinguishedName, "(objectClass=crossRef)", SearchScope.OneLevel, "nCName", "dnsRoot", "nETBIOSName");
-            void Set(string name, IEnumerable<string> values)
-            {
-                f[name] = new AdAttribute { SchemaName = new AdSchemaAttribute(name) };
-                f[name].Values.AddRange(values);
-            }
-            Set("name", refs.Where(r => r["nCName"].Value == RootDse("rootDomainNamingContext")).Select(r => r["dnsRoot"].Value));
+            SetValues(f, "name", refs.Where(r => r["nCName"].Value == RootDse("rootDomainNamingContext")).Select(r => r["dnsRoot"].Value));
             foreach (var n in new[] { "rootDomainNamingContext", "forestFunctionality", "configurationNamingContext", "schemaNamingContext" })
-                Set(n, new[] { RootDse(n) });
-            Set("domains", refs.Where(r => r.ContainsKey("nETBIOSName")).Select(r => r["dnsRoot"].Value));
-            Set("partitions", refs.Select(r => r["nCName"].Value));
+                SetValues(f, n, new[] { RootDse(n) });
+            SetValues(f, "domains", refs.Where(r => r.ContainsKey("nETBIOSName")).Select(r => r["dnsRoot"].Value));
+            SetValues(f, "partitions", refs.Select(r => r["nCName"].Value));
             return f;
+        }
+
+        /// <summary>Gives o a new attribute of that name holding the values.</summary>
+        private static void SetValues(AdObject o, string name, IEnumerable<string> values)
+        {
+            o[name] = new AdAttribute { SchemaName = new AdSchemaAttribute(name) };
+            o[name].Values.AddRange(values);
         }
 
         public string GetForestOid() => Read(PkiContainerOid, AdSchema.msPKICertTemplateOID.Name);
@@ -176,9 +273,12 @@ namespace pelvilia.cylarex.pkilib.ad
         public MsSchemaVersions GetSchemaVersions(string exchDomainDn)
         {
             string schema = RootDse("schemaNamingContext");
-            return new MsSchemaVersions { AdSchemaVersion = Read(schema, "objectVersion"),
+            return new MsSchemaVersions
+            {
+                AdSchemaVersion = Read(schema, "objectVersion"),
                 ExchangeSchemaVersion = Read("CN=ms-Exch-Schema-Version-Pt," + schema, "rangeUpper"),
-                ExchangeSystemVersion = Read("CN=Microsoft Exchange System Objects," + (exchDomainDn ?? RootDse("defaultNamingContext")), "objectVersion") };
+                ExchangeSystemVersion = Read("CN=Microsoft Exchange System Objects," + (exchDomainDn ?? RootDse("defaultNamingContext")), "objectVersion")
+            };
         }
 
         public IEnumerable<AdObject> FindAdObject(AdQuery q)
@@ -190,7 +290,10 @@ namespace pelvilia.cylarex.pkilib.ad
         public void AddQueryDefaultUserProperties(AdQuery q)
         {
             foreach (var n in "cn name displayName sAMAccountName userPrincipalName mail givenName sn distinguishedName objectSid memberOf userAccountControl whenCreated".Split(' '))
-                if (!q.ReturnAttributes.Contains(new AdSchemaAttribute(n))) q.ReturnAttributes.Add(AdSchema.GetSchemaNameFor(n, false));
+            {
+                if (!q.ReturnAttributes.Contains(new AdSchemaAttribute(n)))
+                    q.ReturnAttributes.Add(AdSchema.GetSchemaNameFor(n, false));
+            }
         }
 
         public IEnumerable<string> getAdCasConfigString()
@@ -216,11 +319,14 @@ namespace pelvilia.cylarex.pkilib.ad
         public static byte[] ReadLdapUri(Uri uri, PkiManager pm)
         {
             var p = UriParts(uri);
-            string attr = p[0].Split(';')[0], filter = p[2] == "" ? "objectClass=*" : p[2];
+            string attr = p[0].Split(';')[0];
+            string filter = p[2] == "" ? "objectClass=*" : p[2];
             var ad = uri.Host == "" ? (AdDiscovery)pm.GetAdDiscovery() : new AdDiscovery(uri.Host, null, false, null, false);
             var o = ad.Search(Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/')), filter.StartsWith('(') ? filter : $"({filter})",
                 Scope(p[1], SearchScope.Base), attr).FirstOrDefault();
-            return o != null && o.ContainsKey(attr) && o[attr].BinaryValue != null ? o[attr].BinaryValue : throw new InvalidOperationException($"No {attr} at {uri}");
+            if (o == null || !o.ContainsKey(attr) || o[attr].BinaryValue == null)
+                throw new InvalidOperationException($"No {attr} at {uri}");
+            return o[attr].BinaryValue;
         }
     }
 }

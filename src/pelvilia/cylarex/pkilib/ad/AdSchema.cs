@@ -11,12 +11,30 @@ namespace pelvilia.cylarex.pkilib.ad
     /// </summary>
     public class AdSchemaAttribute
     {
-        public AdSchemaAttribute(string name) { Name = name; }
+        public AdSchemaAttribute(string name)
+        {
+            Name = name;
+        }
+
         public string Name { get; }
+
         public string NameLc => Name.ToLowerInvariant();
-        public override bool Equals(object obj) { return obj is AdSchemaAttribute a && a.NameLc == NameLc; }
-        public override int GetHashCode() { return NameLc.GetHashCode(); }
-        public override string ToString() { return Name; }
+
+        public override bool Equals(object obj)
+        {
+            var a = obj as AdSchemaAttribute;
+            return a != null && a.NameLc == NameLc;
+        }
+
+        public override int GetHashCode()
+        {
+            return NameLc.GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return Name;
+        }
     }
 
     /// <summary>
@@ -45,8 +63,10 @@ namespace pelvilia.cylarex.pkilib.ad
         /// </summary>
         public static AdSchemaAttribute GetSchemaNameFor(string name, bool failIfUnknown)
         {
-            if (known.TryGetValue(name, out var a)) return a;
-            if (failIfUnknown) throw new UserArgumentException("Unknown attribute: " + name);
+            if (known.TryGetValue(name, out var a))
+                return a;
+            if (failIfUnknown)
+                throw new UserArgumentException("Unknown attribute: " + name);
             return new AdSchemaAttribute(name);
         }
     }
@@ -56,7 +76,6 @@ namespace pelvilia.cylarex.pkilib.ad
     /// </summary>
     public class AdQuery
     {
-        public const string Base = "Base";
         public const string OneLevel = "OneLevel";
         public const string Subtree = "Subtree";
         public string LdapFilter { get; set; } = "(objectClass=*)";

@@ -54,23 +54,50 @@ namespace pelvilia.cylarex.pkilib.adcs
     /// </summary>
     public class AdcsQuery
     {
-        static readonly Dictionary<string, (int Id, string RowId)> tables = new(StringComparer.OrdinalIgnoreCase)
+        /// <summary>A table of the CA database: its CVRC_TABLE_* id and the name of its row id column.</summary>
+        private class AdcsTable
         {
-            ["Cert"] = (0, "RequestID"), ["Ext"] = (0x3000, "ExtensionRequestId"),
-            ["Attr"] = (0x4000, "AttributeRequestId"), ["Crl"] = (0x5000, "CRLRowId"),
+            public AdcsTable(int id, string rowId)
+            {
+                Id = id;
+                RowId = rowId;
+            }
+
+            public int Id { get; }
+            public string RowId { get; }
+        }
+
+        static readonly Dictionary<string, AdcsTable> tables = new Dictionary<string, AdcsTable>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Cert"] = new AdcsTable(0, "RequestID"),
+            ["Ext"] = new AdcsTable(0x3000, "ExtensionRequestId"),
+            ["Attr"] = new AdcsTable(0x4000, "AttributeRequestId"),
+            ["Crl"] = new AdcsTable(0x5000, "CRLRowId"),
         };
         // CVR_SEEK_* operators
-        static readonly Dictionary<string, int> ops = new() { ["=="] = 1, ["<"] = 2, ["<="] = 4, [">="] = 8, [">"] = 0x10 };
+        static readonly Dictionary<string, int> ops = new Dictionary<string, int>
+        {
+            ["=="] = 1,
+            ["<"] = 2,
+            ["<="] = 4,
+            [">="] = 8,
+            [">"] = 0x10,
+        };
 
         readonly string config;
-        (int Id, string RowId) table = tables["Cert"];
-        readonly List<string> props = new List<string>(), filters = new List<string>();
+        AdcsTable table = tables["Cert"];
+        readonly List<string> props = new List<string>();
+        readonly List<string> filters = new List<string>();
         List<AdcsDbRestriction> restrictions;
         List<int> cols;
         bool skipRowId;
 
         /// <summary>Fails at once when the CA's COM objects are missing or the CA is unreachable.</summary>
-        public AdcsQuery(string config) { this.config = config; View(); }
+        public AdcsQuery(string config)
+        {
+            this.config = config;
+            View();
+        }
 
         public uint PageSize { get; set; }
         public bool IncludeFilterProperties { get; set; }
@@ -92,8 +119,14 @@ namespace pelvilia.cylarex.pkilib.adcs
 
         static int Index(CCertView v, string name)
         {
-            try { return v.GetColumnIndex(0, name.Trim()); }
-            catch (COMException) { throw new InvalidColumnException(name); }
+            try
+            {
+                return v.GetColumnIndex(0, name.Trim());
+            }
+            catch (COMException)
+            {
+                throw new InvalidColumnException(name);
+            }
         }
 
         static List<AdcsDbSchemaColumn> Schema(CCertView v)
@@ -113,28 +146,61 @@ namespace pelvilia.cylarex.pkilib.adcs
         {
             var v = View();
             var schema = Schema(v);
-            restrictions = filters.Select(f =>
-            {
-                var m = Regex.Match(f, @"^([^<>=]+)(==|>=|<=|>|<)(.*)$");
-                if (!m.Success)
-                    throw new UserArgumentException("Invalid filter '" + f + "', use <column><op><value> with op ==, >, >=, <, <=");
-                int c = Index(v, m.Groups[1].Value);
-                string s = m.Groups[3].Value.Trim();
-                try
-                {
-                    var t = schema[c].Type;
-                    object val = t == AdcsTypes.ColumnType.Int ? int.Parse(s) : t == AdcsTypes.ColumnType.Date ? DateTime.Parse(s, CultureInfo.InvariantCulture) : s;
-                    return new AdcsDbRestriction { Column = c, SeekOperator = ops[m.Groups[2].Value], Value = val };
-                }
-                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
-                {
-                    throw new UserArgumentException("Invalid value in filter '" + f + "': " + ex.Message);
-                }
-            }).ToList();
+            // The fields are set only once every filter parsed, so a bad filter leaves them as they were.
+            var parsed = new List<AdcsDbRestriction>();
+            foreach (var f in filters)
+                parsed.Add(ParseRestriction(v, schema, f));
+            restrictions = parsed;
             int id = Index(v, table.RowId);
             var chosen = (props.Count > 0 ? props.Select(p => Index(v, p)) : Enumerable.Range(0, schema.Count)).ToList();
             skipRowId = ExcludeDefaultProperties && !chosen.Contains(id);
-            cols = chosen.Concat(restrictions.Where(_ => IncludeFilterProperties).Select(r => r.Column)).Prepend(id).Distinct().ToList();
+            // The row id comes first (paging reads it from there), then the chosen columns, then the
+            // filtered ones when asked; each column once, at its first place.
+            var columns = new List<int>();
+            columns.Add(id);
+            foreach (int c in chosen)
+            {
+                if (!columns.Contains(c))
+                    columns.Add(c);
+            }
+            if (IncludeFilterProperties)
+            {
+                foreach (var r in restrictions)
+                {
+                    if (!columns.Contains(r.Column))
+                        columns.Add(r.Column);
+                }
+            }
+            cols = columns;
+        }
+
+        /// <summary>
+        /// Parses one filter (a column, an operator and a value); the value is typed by the
+        /// column's type in the schema.
+        /// </summary>
+        static AdcsDbRestriction ParseRestriction(CCertView v, List<AdcsDbSchemaColumn> schema, string filter)
+        {
+            var m = Regex.Match(filter, @"^([^<>=]+)(==|>=|<=|>|<)(.*)$");
+            if (!m.Success)
+                throw new UserArgumentException("Invalid filter '" + filter + "', use <column><op><value> with op ==, >, >=, <, <=");
+            int column = Index(v, m.Groups[1].Value);
+            string text = m.Groups[3].Value.Trim();
+            try
+            {
+                var type = schema[column].Type;
+                object value;
+                if (type == AdcsTypes.ColumnType.Int)
+                    value = int.Parse(text);
+                else if (type == AdcsTypes.ColumnType.Date)
+                    value = DateTime.Parse(text, CultureInfo.InvariantCulture);
+                else
+                    value = text;
+                return new AdcsDbRestriction { Column = column, SeekOperator = ops[m.Groups[2].Value], Value = value };
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                throw new UserArgumentException("Invalid value in filter '" + filter + "': " + ex.Message);
+            }
         }
 
         /// <summary>Opens a view of the columns (the first is the row id), sorted by the row id.</summary>
@@ -158,8 +224,10 @@ namespace pelvilia.cylarex.pkilib.adcs
         public IEnumerable<AdcsDbRow> GetAllRows()
         {
             var res = new List<AdcsDbRow>();
-            uint size = PageSize == 0 ? uint.MaxValue : PageSize, n;
-            int last = 0, seen = 0;
+            uint size = PageSize == 0 ? uint.MaxValue : PageSize;
+            uint n;
+            int last = 0;
+            int seen = 0;
             do
             {
                 Dbg.log.Trace("Page from row id {0}, skipping {1}", last, seen);
@@ -179,7 +247,12 @@ namespace pelvilia.cylarex.pkilib.adcs
                             if (skipRowId)
                                 continue;
                         }
-                        row.Columns.Add(new AdcsDbRow.AdcsDbColumn { Name = c.GetName(), Type = (AdcsTypes.ColumnType)c.GetType(), Value = o is DateTime d ? d.ToString("o") : Convert.ToString(o, CultureInfo.InvariantCulture) });
+                        string value;
+                        if (o is DateTime)
+                            value = ((DateTime)o).ToString("o");
+                        else
+                            value = Convert.ToString(o, CultureInfo.InvariantCulture);
+                        row.Columns.Add(new AdcsDbRow.AdcsDbColumn { Name = c.GetName(), Type = (AdcsTypes.ColumnType)c.GetType(), Value = value });
                     }
                     res.Add(row);
                 }

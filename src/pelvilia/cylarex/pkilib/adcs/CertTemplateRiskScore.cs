@@ -18,7 +18,10 @@ namespace pelvilia.cylarex.pkilib.adcs
         private readonly IAdDiscovery ad;
         private Dictionary<string, string> broad;
 
-        public CertTemplateRiskScore(IAdDiscovery ad) { this.ad = ad; }
+        public CertTemplateRiskScore(IAdDiscovery ad)
+        {
+            this.ad = ad;
+        }
 
         /// <summary>Sets RiskScore and RiskFindings of the template and returns it.</summary>
         public ICertTemplate ProcessTemplate(ICertTemplate t)
@@ -26,35 +29,46 @@ namespace pelvilia.cylarex.pkilib.adcs
             if (broad == null)
             {
                 string dom = AdObject.SidToString(ad.GetAdDomain()["objectSid"].BinaryValue, 0);
-                broad = new Dictionary<string, string> { ["S-1-1-0"] = "Everyone", ["S-1-5-11"] = "Authenticated Users",
-                    [dom + "-513"] = "Domain Users", [dom + "-515"] = "Domain Computers" };
+                broad = new Dictionary<string, string>
+                {
+                    ["S-1-1-0"] = "Everyone",
+                    ["S-1-5-11"] = "Authenticated Users",
+                    [dom + "-513"] = "Domain Users",
+                    [dom + "-515"] = "Domain Computers",
+                };
             }
             t.RiskFindings.Clear();
             t.RiskScore = 0;
-            void Add(int n, string why) { t.RiskScore += n; t.RiskFindings.Add($"[+{n}] {why}"); }
             var ekus = t.ExtendedKeyUsages.Concat(t.ApplicationPolicies).Select(o => o.Value).ToList();
             if (t.NameFlags.HasFlag(TemplateNameFlags.EnrolleeSuppliesSubject))
-                Add(3, "Enrollee supplies the subject");
+                AddFinding(t, 3, "Enrollee supplies the subject");
             if (ekus.Count == 0 || ekus.Contains("2.5.29.37.0"))
-                Add(3, "Any purpose (no EKU or anyExtendedKeyUsage)");
+                AddFinding(t, 3, "Any purpose (no EKU or anyExtendedKeyUsage)");
             else if (ekus.Intersect(clientAuth).Any())
-                Add(2, "EKU allows client authentication");
+                AddFinding(t, 2, "EKU allows client authentication");
             if (ekus.Contains("1.3.6.1.4.1.311.20.2.1"))
-                Add(3, "Certificate request agent EKU");
+                AddFinding(t, 3, "Certificate request agent EKU");
             if ((t.EnrollmentFlags & 0x2) == 0)
-                Add(1, "No manager approval");
+                AddFinding(t, 1, "No manager approval");
             if (t.RaSignaturesRequired == 0)
-                Add(1, "No authorized signatures required");
+                AddFinding(t, 1, "No authorized signatures required");
             foreach (var g in t.Access.Where(r => r.Allow && broad.ContainsKey(r.Sid)).GroupBy(r => r.Sid))
             {
                 if (g.Any(r => (r.Rights & (AdRights.WriteDacl | AdRights.WriteOwner | AdRights.WriteProperty)) != 0))
-                    Add(5, broad[g.Key] + " can write the template");
+                    AddFinding(t, 5, broad[g.Key] + " can write the template");
                 else if (g.Any(r => r.Rights.HasFlag(AdRights.ExtendedRight) && (r.ObjectType == Guid.Empty || r.ObjectType == enroll || r.ObjectType == autoEnroll)))
-                    Add(3, broad[g.Key] + " can enroll");
+                    AddFinding(t, 3, broad[g.Key] + " can enroll");
             }
-            bool pub = t.PublishingCAs?.Count > 0;
-            Add(pub ? 1 : 0, pub ? "Published by " + string.Join(", ", t.PublishingCAs) : "Published by no CA");
+            if (t.PublishingCAs != null && t.PublishingCAs.Count > 0)
+                AddFinding(t, 1, "Published by " + string.Join(", ", t.PublishingCAs));
             return t;
+        }
+
+        /// <summary>Adds the points to the template's RiskScore and the finding "[+points] why" to its RiskFindings.</summary>
+        private static void AddFinding(ICertTemplate t, int points, string why)
+        {
+            t.RiskScore += points;
+            t.RiskFindings.Add($"[+{points}] {why}");
         }
     }
 }

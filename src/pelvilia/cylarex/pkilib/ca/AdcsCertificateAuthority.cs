@@ -28,20 +28,31 @@ namespace pelvilia.cylarex.pkilib.ca
     /// <summary>An AD CS CA reached through its config string (host\CA name).</summary>
     public class AdcsCertificateAuthority : IAdCertificateAuthority
     {
-        public AdcsCertificateAuthority(string configString) { ConfigString = configString; }
+        public AdcsCertificateAuthority(string configString)
+        {
+            ConfigString = configString;
+        }
+
         public string ConfigString { get; }
 
         /// <summary>Creates a CA COM object; a class that is not registered means certadm is missing.</summary>
         internal static T Com<T>(Func<T> create)
         {
-            try { return create(); }
+            try
+            {
+                return create();
+            }
             catch (COMException ex) when (ex.HResult == unchecked((int)0x80040154))
             {
                 throw new CertAdminComNotInstalledException("The CA administration COM objects are not installed: " + ex.Message, ex);
             }
         }
 
-        public CaUserRole GetCurrentUserRoles() => (CaUserRole)Com(() => new CCertAdmin()).GetMyRoles(ConfigString);
+        public CaUserRole GetCurrentUserRoles()
+        {
+            var admin = Com(() => new CCertAdmin());
+            return (CaUserRole)admin.GetMyRoles(ConfigString);
+        }
 
         /// <summary>True when the CA answers a query for its name (CR_PROP_CANAME).</summary>
         public bool CaPing()
@@ -62,7 +73,11 @@ namespace pelvilia.cylarex.pkilib.ca
         /// <summary>The config string of a CA on this machine (CC_LOCALCONFIG), else empty.</summary>
         public static string GetLocalConfigString()
         {
-            try { return Com(() => new CCertConfig()).GetConfig(3) ?? ""; }
+            try
+            {
+                var config = Com(() => new CCertConfig());
+                return config.GetConfig(3) ?? "";
+            }
             catch (Exception ex)
             {
                 Dbg.log.Debug("No local CA: " + ex.Message);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using pelvilia.cylarex.pkilib.ad;
 using pelvilia.cylarex.pkilib.common;
 
@@ -84,28 +85,76 @@ namespace pelvilia.cylarex.pkilib.cert
 
         public CertTemplate(AdObject o, IEnumerable<AdObject> enrollmentServices)
         {
-            string S(string a) => o.ContainsKey(a) ? o[a].Value : null;
-            int I(string a) => (int)(long.TryParse(S(a), out long v) ? v : 0);
-            List<Oid> L(string a) => o.ContainsKey(a) ? o[a].Values.Select(v => new Oid(v)).ToList() : new List<Oid>();
-            TimeSpan P(string a) => o.ContainsKey(a) && o[a].BinaryValue?.Length == 8 ? TimeSpan.FromTicks(-BitConverter.ToInt64(o[a].BinaryValue)) : TimeSpan.Zero;
-            Name = S("cn");
-            DisplayName = S("displayName");
-            TemplateOid = S("msPKI-Cert-Template-OID") is string oid ? new Oid(oid, DisplayName) : null;
-            SchemaVersion = I("msPKI-Template-Schema-Version");
-            MajorVersion = I("revision");
-            MinorVersion = I("msPKI-Template-Minor-Revision");
-            NameFlags = (TemplateNameFlags)(uint)I("msPKI-Certificate-Name-Flag");
-            EnrollmentFlags = I("msPKI-Enrollment-Flag");
-            PrivateKeyFlags = I("msPKI-Private-Key-Flag");
-            ExtendedKeyUsages = L("pKIExtendedKeyUsage");
-            ApplicationPolicies = L("msPKI-Certificate-Application-Policy");
-            RaSignaturesRequired = I("msPKI-RA-Signature");
-            MinimalKeySize = I("msPKI-Minimal-Key-Size");
-            ValidityPeriod = P("pKIExpirationPeriod");
-            RenewalPeriod = P("pKIOverlapPeriod");
-            Access = o.ContainsKey("nTSecurityDescriptor") ? o.Access.ToList() : new List<AdAccessRule>();
-            PublishingCAs = enrollmentServices?.Where(es => es.ContainsKey("certificateTemplates")
-                && es["certificateTemplates"].Values.Contains(Name, StringComparer.OrdinalIgnoreCase)).Select(es => es["cn"].Value).ToList();
+            Name = ReadString(o, "cn");
+            DisplayName = ReadString(o, "displayName");
+            string oid = ReadString(o, "msPKI-Cert-Template-OID");
+            if (oid != null)
+                TemplateOid = new Oid(oid, DisplayName);
+            SchemaVersion = ReadInt(o, "msPKI-Template-Schema-Version");
+            MajorVersion = ReadInt(o, "revision");
+            MinorVersion = ReadInt(o, "msPKI-Template-Minor-Revision");
+            NameFlags = (TemplateNameFlags)(uint)ReadInt(o, "msPKI-Certificate-Name-Flag");
+            EnrollmentFlags = ReadInt(o, "msPKI-Enrollment-Flag");
+            PrivateKeyFlags = ReadInt(o, "msPKI-Private-Key-Flag");
+            ExtendedKeyUsages = ReadOids(o, "pKIExtendedKeyUsage");
+            ApplicationPolicies = ReadOids(o, "msPKI-Certificate-Application-Policy");
+            RaSignaturesRequired = ReadInt(o, "msPKI-RA-Signature");
+            MinimalKeySize = ReadInt(o, "msPKI-Minimal-Key-Size");
+            ValidityPeriod = ReadPeriod(o, "pKIExpirationPeriod");
+            RenewalPeriod = ReadPeriod(o, "pKIOverlapPeriod");
+            if (o.ContainsKey("nTSecurityDescriptor"))
+                Access = o.Access.ToList();
+            else
+                Access = new List<AdAccessRule>();
+            // PublishingCAs stays null when the caller did not ask for the enrollment services.
+            if (enrollmentServices != null)
+            {
+                PublishingCAs = new List<string>();
+                foreach (var es in enrollmentServices)
+                {
+                    if (es.ContainsKey("certificateTemplates") && es["certificateTemplates"].Values.Contains(Name, StringComparer.OrdinalIgnoreCase))
+                        PublishingCAs.Add(es["cn"].Value);
+                }
+            }
+        }
+
+        /// <summary>The attribute's first value, or null when the object does not have it.</summary>
+        private static string ReadString(AdObject o, string attribute)
+        {
+            if (!o.ContainsKey(attribute))
+                return null;
+            return o[attribute].Value;
+        }
+
+        /// <summary>The attribute's first value as a number, or 0 when it is missing or not a number.</summary>
+        private static int ReadInt(AdObject o, string attribute)
+        {
+            long value;
+            if (!long.TryParse(ReadString(o, attribute), out value))
+                return 0;
+            return (int)value;
+        }
+
+        /// <summary>The attribute's values as OIDs, or an empty list when it is missing.</summary>
+        private static List<Oid> ReadOids(AdObject o, string attribute)
+        {
+            if (!o.ContainsKey(attribute))
+                return new List<Oid>();
+            return o[attribute].Values.Select(v => new Oid(v)).ToList();
+        }
+
+        /// <summary>
+        /// A period stored as 8 bytes holding a negative count of 100-ns ticks, or zero when the
+        /// attribute is missing or has another size.
+        /// </summary>
+        private static TimeSpan ReadPeriod(AdObject o, string attribute)
+        {
+            if (!o.ContainsKey(attribute))
+                return TimeSpan.Zero;
+            byte[] value = o[attribute].BinaryValue;
+            if (value == null || value.Length != 8)
+                return TimeSpan.Zero;
+            return TimeSpan.FromTicks(-BitConverter.ToInt64(value));
         }
 
         public override string ToString() => Name;
@@ -113,17 +162,36 @@ namespace pelvilia.cylarex.pkilib.cert
         /// <summary>Templates by cn or displayName, "" for all, with publishing CAs when asked.</summary>
         public static IEnumerable<ICertTemplate> FindTemplates(IAdDiscovery ad, string name, bool includePublishingCAs)
         {
-            string e = string.Concat((name ?? "").Select(c => "\\*()\0".Contains(c) ? "\\" + ((int)c).ToString("x2") : c.ToString()));
+            string e = EscapeFilterValue(name ?? "");
+            string filter = "(&(objectClass=pKICertificateTemplate)";
+            if (e == "")
+                filter += ")";
+            else
+                filter += $"(|(cn={e})(displayName={e})))";
             var q = new AdQuery
             {
                 BaseObject = "CN=Certificate Templates,CN=Public Key Services,CN=Services," + ad.GetAdRootDse()["configurationNamingContext"].Value,
                 SearchScope = AdQuery.OneLevel,
-                LdapFilter = "(&(objectClass=pKICertificateTemplate)" + (e == "" ? ")" : $"(|(cn={e})(displayName={e})))"),
+                LdapFilter = filter,
             };
             q.ReturnAttributes.AddRange(attrs.Select(a => new AdSchemaAttribute(a)));
             Dbg.log.Debug("Searching templates: " + q.LdapFilter);
             var cas = includePublishingCAs ? ad.GetEnrollmentServices().ToList() : null;
             return ad.FindAdObject(q).Select(o => (ICertTemplate)new CertTemplate(o, cas)).ToList();
+        }
+
+        /// <summary>Escapes the characters an LDAP filter value may not hold as \xx (RFC 4515).</summary>
+        private static string EscapeFilterValue(string value)
+        {
+            var sb = new StringBuilder();
+            foreach (char c in value)
+            {
+                if ("\\*()\0".Contains(c))
+                    sb.Append("\\" + ((int)c).ToString("x2"));
+                else
+                    sb.Append(c);
+            }
+            return sb.ToString();
         }
     }
 }

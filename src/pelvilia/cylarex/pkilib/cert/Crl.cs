@@ -18,30 +18,50 @@ namespace pelvilia.cylarex.pkilib.cert
         /// <summary>Parses a DER CRL.</summary>
         public Crl(byte[] data)
         {
-            if (data == null || data.Length == 0) throw new ArgumentException("No CRL data");
+            if (data == null || data.Length == 0)
+                throw new ArgumentException("No CRL data");
             try
             {
                 AsnObject = AsnObject.Decode(data);
                 var tbs = AsnObject.Children[0].Children;
+                // The version INTEGER is optional; when present the other fields follow one later.
                 int i = tbs[0].TagNumber == 2 ? 1 : 0;
                 Issuer = new X500DistinguishedName(tbs[i + 1].Data).Name;
                 ThisUpdate = (DateTime)tbs[i + 2].Value;
                 foreach (var n in tbs.Skip(i + 3))
                 {
-                    if (n.Value is DateTime d) NextUpdate = d;
-                    else if (n.Class == TagClass.ContextSpecific) CrlNumber = (BigInteger?)Ext(n.Children[0], "2.5.29.20")?.Value;
-                    else RevokedCertificates.AddRange(n.Children.Select(e => new RevokedCertificate
+                    if (n.Value is DateTime d)
                     {
-                        SerialNumber = Convert.ToHexString(e.Children[0].Content),
-                        RevocationDate = (DateTime)e.Children[1].Value,
-                        Reason = (X509RevocationReason?)(int?)(BigInteger?)Ext(e.Children.ElementAtOrDefault(2), "2.5.29.21")?.Value
-                    }));
+                        NextUpdate = d;
+                    }
+                    else if (n.Class == TagClass.ContextSpecific)
+                    {
+                        CrlNumber = (BigInteger?)Ext(n.Children[0], "2.5.29.20")?.Value;
+                    }
+                    else
+                    {
+                        foreach (var e in n.Children)
+                            RevokedCertificates.Add(ReadRevokedCertificate(e));
+                    }
                 }
             }
             catch (Exception ex)
             {
                 throw new FormatException("The data is not a CRL: " + ex.Message, ex);
             }
+        }
+
+        /// <summary>One entry of the revokedCertificates sequence.</summary>
+        static RevokedCertificate ReadRevokedCertificate(AsnObject entry)
+        {
+            var revoked = new RevokedCertificate();
+            revoked.SerialNumber = Convert.ToHexString(entry.Children[0].Content);
+            revoked.RevocationDate = (DateTime)entry.Children[1].Value;
+            // The entry's extensions are optional; the reasonCode one holds an ENUMERATED.
+            var reason = (BigInteger?)Ext(entry.Children.ElementAtOrDefault(2), "2.5.29.21")?.Value;
+            if (reason != null)
+                revoked.Reason = (X509RevocationReason)(int)reason.Value;
+            return revoked;
         }
 
         /// <summary>The decoded value of extension oid in an Extensions sequence, or null.</summary>
@@ -66,7 +86,10 @@ namespace pelvilia.cylarex.pkilib.cert
         }
 
         /// <summary>Reads a CRL from the directory an ldap:// URI names.</summary>
-        public static Crl GetCrl(Uri uri, PkiManager pm) { return new Crl(AdDiscovery.ReadLdapUri(uri, pm)); }
+        public static Crl GetCrl(Uri uri, PkiManager pm)
+        {
+            return new Crl(AdDiscovery.ReadLdapUri(uri, pm));
+        }
     }
 
     /// <summary>One revoked certificate in a CRL.</summary>

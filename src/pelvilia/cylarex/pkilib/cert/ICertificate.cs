@@ -18,7 +18,10 @@ namespace pelvilia.cylarex.pkilib.cert
     /// <summary>A certificate from an X509 store or a TLS handshake.</summary>
     public class WindowsCertificate : ICertificate
     {
-        public WindowsCertificate(X509Certificate2 cert) { XCertificate = cert; }
+        public WindowsCertificate(X509Certificate2 cert)
+        {
+            XCertificate = cert;
+        }
         public X509Certificate2 XCertificate { get; }
         public override string ToString() => XCertificate.Subject;
 
@@ -29,8 +32,19 @@ namespace pelvilia.cylarex.pkilib.cert
         public static IEnumerable<ICertificate> FindCertificate(string text, StoreLocation? location = null, StoreName? store = null)
         {
             var res = new List<ICertificate>();
-            foreach (var l in location.HasValue ? new[] { location.Value } : Enum.GetValues<StoreLocation>())
-                foreach (var n in store.HasValue ? new[] { store.Value } : Enum.GetValues<StoreName>())
+            StoreLocation[] locations;
+            if (location.HasValue)
+                locations = new[] { location.Value };
+            else
+                locations = Enum.GetValues<StoreLocation>();
+            StoreName[] storeNames;
+            if (store.HasValue)
+                storeNames = new[] { store.Value };
+            else
+                storeNames = Enum.GetValues<StoreName>();
+            foreach (var l in locations)
+            {
+                foreach (var n in storeNames)
                 {
                     using var s = new X509Store(n, l);
                     try
@@ -45,6 +59,7 @@ namespace pelvilia.cylarex.pkilib.cert
                     res.AddRange(s.Certificates.Where(c => new[] { c.Subject, c.Issuer, c.Thumbprint, c.SerialNumber }
                         .Any(f => f.Contains(text, StringComparison.OrdinalIgnoreCase))).Select(c => new WindowsCertificate(c)));
                 }
+            }
             return res;
         }
     }
@@ -55,11 +70,19 @@ namespace pelvilia.cylarex.pkilib.cert
         public static IEnumerable<Uri> Crls(this X509Certificate2 cert)
         {
             var ext = cert.Extensions["2.5.29.31"];
-            if (ext == null) return Enumerable.Empty<Uri>();
+            if (ext == null)
+                return Enumerable.Empty<Uri>();
             // DistributionPoint [0] distributionPoint, then [0] fullName, then [6] URI names.
-            IEnumerable<AsnObject> Ctx(IEnumerable<AsnObject> l, int tag) =>
-                l.SelectMany(o => o.Children).Where(c => c.Class == TagClass.ContextSpecific && c.TagNumber == tag);
-            return Ctx(Ctx(Ctx(AsnObject.Decode(ext.RawData).Children, 0), 0), 6).Select(u => new Uri(Encoding.ASCII.GetString(u.Content))).ToList();
+            var distributionPoints = ContextChildren(AsnObject.Decode(ext.RawData).Children, 0);
+            var fullNames = ContextChildren(distributionPoints, 0);
+            var uris = ContextChildren(fullNames, 6);
+            return uris.Select(u => new Uri(Encoding.ASCII.GetString(u.Content))).ToList();
+        }
+
+        /// <summary>The children of the nodes that carry the context-specific tag [tag].</summary>
+        private static IEnumerable<AsnObject> ContextChildren(IEnumerable<AsnObject> nodes, int tag)
+        {
+            return nodes.SelectMany(o => o.Children).Where(c => c.Class == TagClass.ContextSpecific && c.TagNumber == tag);
         }
     }
 }

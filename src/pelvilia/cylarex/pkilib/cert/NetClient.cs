@@ -15,7 +15,12 @@ namespace pelvilia.cylarex.pkilib.cert
         readonly Uri uri;
         readonly uint port;
 
-        public NetClient(Uri uri, uint port) { this.uri = uri; this.port = port; }
+        public NetClient(Uri uri, uint port)
+        {
+            this.uri = uri;
+            this.port = port;
+        }
+
         public bool ValidateChain { get; set; } = true;
 
         /// <summary>
@@ -31,7 +36,13 @@ namespace pelvilia.cylarex.pkilib.cert
             {
                 res.PolicyErrors = errors;
                 res.ValidationPassed = errors == SslPolicyErrors.None;
-                var certs = chain?.ChainElements.Select(e => e.Certificate) ?? (cert == null ? Enumerable.Empty<X509Certificate>() : new[] { cert });
+                IEnumerable<X509Certificate> certs;
+                if (chain != null)
+                    certs = chain.ChainElements.Select(e => e.Certificate);
+                else if (cert != null)
+                    certs = new[] { cert };
+                else
+                    certs = Enumerable.Empty<X509Certificate>();
                 res.ServerCerts = certs.Select(c => new WindowsCertificate(X509CertificateLoader.LoadCertificate(c.GetRawCertData()))).ToList();
                 return res.ValidationPassed || !ValidateChain;
             });

@@ -37,8 +37,16 @@ namespace pelvilia.cylarex.pkilib.cert
         {
             var o = new Oid(oid);
             string name = o.Value ?? oid;
-            if (!Local.TryGetValue(name, out var fn)) fn = o.FriendlyName;
-            return new OidW { Name = name, FriendlyName = string.IsNullOrEmpty(fn) ? name : fn };
+            string fn;
+            if (!Local.TryGetValue(name, out fn))
+                fn = o.FriendlyName;
+            if (string.IsNullOrEmpty(fn))
+                fn = name;
+            return new OidW
+            {
+                Name = name,
+                FriendlyName = fn
+            };
         }
 
         /// <summary>
@@ -56,9 +64,15 @@ namespace pelvilia.cylarex.pkilib.cert
                 string body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
                     Dbg.log.Warn($"OID {res.Name} not found online ({(int)resp.StatusCode} {resp.ReasonPhrase}), keeping the local name");
+                else if (resp.Content.Headers.ContentType?.MediaType == "text/html")
+                {
+                    // A web page names the OID in its title.
+                    res.FriendlyName = WebUtility.HtmlDecode(Regex.Match(body, @"<title>\s*(.*?)\s*</title>", RegexOptions.Singleline).Groups[1].Value);
+                }
                 else
-                    res.FriendlyName = resp.Content.Headers.ContentType?.MediaType == "text/html"
-                        ? WebUtility.HtmlDecode(Regex.Match(body, @"<title>\s*(.*?)\s*</title>", RegexOptions.Singleline).Groups[1].Value) : body.Trim();
+                {
+                    res.FriendlyName = body.Trim();
+                }
             }
             catch (Exception ex)
             {

@@ -13,25 +13,59 @@ namespace pelvilia.cylarex.pkilib.common
 
         public static ILogHandler log
         {
-            get { lock (sync) return handlers.Count > 0 ? handlers.Peek() : NullLogHandler.Instance; }
+            get
+            {
+                lock (sync)
+                {
+                    return handlers.Count > 0 ? handlers.Peek() : NullLogHandler.Instance;
+                }
+            }
             set
             {
                 lock (sync)
                 {
-                    if (handlers.Count > 0) handlers.Pop();
+                    if (handlers.Count > 0)
+                        handlers.Pop();
                     handlers.Push(value);
                 }
             }
         }
 
-        public static void Push(ILogHandler handler) { lock (sync) handlers.Push(handler); }
+        public static void Push(ILogHandler handler)
+        {
+            lock (sync)
+            {
+                handlers.Push(handler);
+            }
+        }
 
-        public static ILogHandler Pop() { lock (sync) return handlers.Count > 0 ? handlers.Pop() : null; }
+        public static ILogHandler Pop()
+        {
+            lock (sync)
+            {
+                return handlers.Count > 0 ? handlers.Pop() : null;
+            }
+        }
 
         /// <summary>All pushed handlers, top first.</summary>
-        public static ILogHandler[] Handlers { get { lock (sync) return handlers.ToArray(); } }
+        public static ILogHandler[] Handlers
+        {
+            get
+            {
+                lock (sync)
+                {
+                    return handlers.ToArray();
+                }
+            }
+        }
 
-        public static ILogHandler Peek() { lock (sync) return handlers.Count > 0 ? handlers.Peek() : null; }
+        public static ILogHandler Peek()
+        {
+            lock (sync)
+            {
+                return handlers.Count > 0 ? handlers.Peek() : null;
+            }
+        }
     }
 
     /// <summary>

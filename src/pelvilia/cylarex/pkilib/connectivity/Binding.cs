@@ -16,7 +16,18 @@ namespace pelvilia.cylarex.pkilib.connectivity
         /// <summary>The pipe name of an "np" binding.</summary>
         public string PipeName { get; set; }
 
-        public override string ToString() => $"{Protocol}/{PipeName ?? Port.ToString()}" + (Name == null ? "" : $" ({Name})");
+        public override string ToString()
+        {
+            string target;
+            if (PipeName != null)
+                target = PipeName;
+            else
+                target = Port.ToString();
+            string text = $"{Protocol}/{target}";
+            if (Name != null)
+                text += $" ({Name})";
+            return text;
+        }
     }
 
     /// <summary>A service endpoint reachable through one or more bindings.</summary>
@@ -50,55 +61,91 @@ namespace pelvilia.cylarex.pkilib.connectivity
         }
 
         /// <summary>A service from its name and endpoints such as "tcp/389 udp/389" or "np/lsarpc".</summary>
-        static ServiceInterface S(string name, string eps) => new ServiceInterface
+        static ServiceInterface StaticService(string name, string eps)
         {
-            Name = name,
-            Bindings = eps.Split(' ').Select(e => e.Split('/')).Select(p => p[0] == "np"
-                ? new Binding { Name = name, Protocol = "np", Port = 445, PipeName = p[1] }
-                : new Binding { Name = name, Protocol = p[0], Port = int.Parse(p[1]) }).ToArray()
-        };
+            var bindings = new List<Binding>();
+            foreach (string endpoint in eps.Split(' '))
+            {
+                string[] parts = endpoint.Split('/');
+                // A pipe is reached through the SMB port.
+                if (parts[0] == "np")
+                    bindings.Add(new Binding { Name = name, Protocol = "np", Port = 445, PipeName = parts[1] });
+                else
+                    bindings.Add(new Binding { Name = name, Protocol = parts[0], Port = int.Parse(parts[1]) });
+            }
+            return new ServiceInterface { Name = name, Bindings = bindings.ToArray() };
+        }
 
-        static RpcServiceInterface R(string name, string uuid, int major, int minor) =>
-            new RpcServiceInterface { Name = name, Uuid = Guid.Parse(uuid), Version = new Version(major, minor) };
+        /// <summary>An RPC interface from its name, uuid and major.minor version.</summary>
+        static RpcServiceInterface RpcInterface(string name, string uuid, int major, int minor)
+        {
+            return new RpcServiceInterface { Name = name, Uuid = Guid.Parse(uuid), Version = new Version(major, minor) };
+        }
 
         /// <summary>A domain controller (MS-ADTS, MS-DRSR, MS-LSAD, MS-NRPC, MS-SAMR).</summary>
-        public static Service ActiveDirectory => new Service
+        public static Service ActiveDirectory
         {
-            StaticInterfaces = new IServiceInterface[]
+            get
             {
-                S("LDAP", "tcp/389 udp/389"), S("LDAPS", "tcp/636"),
-                S("Global Catalog", "tcp/3268"), S("Global Catalog SSL", "tcp/3269"),
-                S("Kerberos", "tcp/88 udp/88"), S("Kerberos password change", "tcp/464 udp/464"),
-                S("DNS", "tcp/53 udp/53"), S("SMB", "tcp/445"), Windows.RpcEpm,
-                S("NetBIOS name service", "udp/137"), S("NetBIOS datagram", "udp/138"),
-                S("NetBIOS session", "tcp/139"), S("Time (NTP)", "udp/123"),
-                S("AD Web Services", "tcp/9389"),
-                S("LSA pipe", "np/lsarpc"), S("Netlogon pipe", "np/netlogon"), S("SAM pipe", "np/samr"),
-            },
-            RpcInterfaces = new[]
-            {
-                R("drsuapi", "e3514235-4b06-11d1-ab04-00c04fc2dcd2", 4, 0),
-                R("lsarpc", "12345778-1234-abcd-ef00-0123456789ab", 0, 0),
-                R("netlogon", "12345678-1234-abcd-ef00-01234567cffb", 1, 0),
-                R("samr", "12345778-1234-abcd-ef00-0123456789ac", 1, 0),
+                return new Service
+                {
+                    StaticInterfaces = new IServiceInterface[]
+                    {
+                        StaticService("LDAP", "tcp/389 udp/389"),
+                        StaticService("LDAPS", "tcp/636"),
+                        StaticService("Global Catalog", "tcp/3268"),
+                        StaticService("Global Catalog SSL", "tcp/3269"),
+                        StaticService("Kerberos", "tcp/88 udp/88"),
+                        StaticService("Kerberos password change", "tcp/464 udp/464"),
+                        StaticService("DNS", "tcp/53 udp/53"),
+                        StaticService("SMB", "tcp/445"),
+                        Windows.RpcEpm,
+                        StaticService("NetBIOS name service", "udp/137"),
+                        StaticService("NetBIOS datagram", "udp/138"),
+                        StaticService("NetBIOS session", "tcp/139"),
+                        StaticService("Time (NTP)", "udp/123"),
+                        StaticService("AD Web Services", "tcp/9389"),
+                        StaticService("LSA pipe", "np/lsarpc"),
+                        StaticService("Netlogon pipe", "np/netlogon"),
+                        StaticService("SAM pipe", "np/samr"),
+                    },
+                    RpcInterfaces = new[]
+                    {
+                        RpcInterface("drsuapi", "e3514235-4b06-11d1-ab04-00c04fc2dcd2", 4, 0),
+                        RpcInterface("lsarpc", "12345778-1234-abcd-ef00-0123456789ab", 0, 0),
+                        RpcInterface("netlogon", "12345678-1234-abcd-ef00-01234567cffb", 1, 0),
+                        RpcInterface("samr", "12345778-1234-abcd-ef00-0123456789ac", 1, 0),
+                    }
+                };
             }
-        };
+        }
 
         /// <summary>A certification authority (MS-ICPR, MS-CSRA).</summary>
-        public static Service Adcs => new Service
+        public static Service Adcs
         {
-            StaticInterfaces = new IServiceInterface[] { Windows.RpcEpm, S("SMB", "tcp/445"), S("Certificate request pipe", "np/cert") },
-            RpcInterfaces = new[]
+            get
             {
-                R("ICertPassage", "91ae6020-9e3c-11cf-8d7c-00aa00c091be", 0, 0),
-                R("ICertAdminD", "d99e6e71-fc88-11d0-b498-00a0c90312f3", 0, 0),
+                return new Service
+                {
+                    StaticInterfaces = new IServiceInterface[]
+                    {
+                        Windows.RpcEpm,
+                        StaticService("SMB", "tcp/445"),
+                        StaticService("Certificate request pipe", "np/cert"),
+                    },
+                    RpcInterfaces = new[]
+                    {
+                        RpcInterface("ICertPassage", "91ae6020-9e3c-11cf-8d7c-00aa00c091be", 0, 0),
+                        RpcInterface("ICertAdminD", "d99e6e71-fc88-11d0-b498-00a0c90312f3", 0, 0),
+                    }
+                };
             }
-        };
+        }
 
         public static class Windows
         {
             /// <summary>The RPC endpoint mapper.</summary>
-            public static IServiceInterface RpcEpm => S("RPC endpoint mapper", "tcp/135");
+            public static IServiceInterface RpcEpm => StaticService("RPC endpoint mapper", "tcp/135");
         }
     }
 }

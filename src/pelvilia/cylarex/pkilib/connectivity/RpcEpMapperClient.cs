@@ -41,15 +41,19 @@ namespace pelvilia.cylarex.pkilib.connectivity
                     // ept_map: object (nil uuid), map_tower, entry_handle (null), max_towers
                     var r = Call(s, 0, call++, Bytes(1u, Guid.Empty, 2u, (uint)t.Length, (uint)t.Length, t,
                         new byte[(4 - t.Length % 4) % 4], 0u, Guid.Empty, 4u));
-                    int n = (int)U32(r, 32), pos = 36 + 4 * n;
+                    int n = (int)U32(r, 32);
+                    int pos = 36 + 4 * n;
                     var ports = new List<int>();
                     for (int k = 0; k < n; k++)
                     {
-                        if (U32(r, 36 + 4 * k) == 0) continue;
-                        int len = (int)U32(r, pos + 4), f = pos + 10;
+                        if (U32(r, 36 + 4 * k) == 0)
+                            continue;
+                        int len = (int)U32(r, pos + 4);
+                        int f = pos + 10;
                         for (int c = U16(r, pos + 8); c > 0; c--)
                         {
-                            int lhs = U16(r, f), rhs = U16(r, f + 2 + lhs);
+                            int lhs = U16(r, f);
+                            int rhs = U16(r, f + 2 + lhs);
                             if (r[f + 2] == 0x07)
                                 ports.Add(r[f + 4 + lhs] << 8 | r[f + 5 + lhs]);
                             f += 4 + lhs + rhs;
@@ -88,14 +92,24 @@ namespace pelvilia.cylarex.pkilib.connectivity
         }
 
         /// <summary>Little-endian bytes of the values; an int is written as 16 bits.</summary>
-        static byte[] Bytes(params object[] v) => v.SelectMany(o => o switch
+        static byte[] Bytes(params object[] v)
         {
-            byte b => new[] { b },
-            int i => BitConverter.GetBytes((ushort)i),
-            uint u => BitConverter.GetBytes(u),
-            Guid g => g.ToByteArray(),
-            _ => (byte[])o
-        }).ToArray();
+            var res = new List<byte>();
+            foreach (object o in v)
+            {
+                if (o is byte b)
+                    res.Add(b);
+                else if (o is int i)
+                    res.AddRange(BitConverter.GetBytes((ushort)i));
+                else if (o is uint u)
+                    res.AddRange(BitConverter.GetBytes(u));
+                else if (o is Guid g)
+                    res.AddRange(g.ToByteArray());
+                else
+                    res.AddRange((byte[])o);
+            }
+            return res.ToArray();
+        }
 
         static int U16(byte[] b, int i) => b[i] | b[i + 1] << 8;
         static uint U32(byte[] b, int i) => (uint)(U16(b, i) | U16(b, i + 2) << 16);
