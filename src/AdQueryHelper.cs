@@ -12,10 +12,9 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
     internal class AdQueryHelper<T> where T : class
     {
         /// <summary>
-        /// Static, so every closed type AdQueryHelper&lt;X&gt; shares one logger slot; each
-        /// TryFunction reassigns it from Dbg.log before use.
+        /// Each TryFunction reassigns it from Dbg.log before use.
         /// </summary>
-        private static PsLogHandler l;
+        private PsLogHandler l;
 
         public T TryFunction(Func<T> expr)
         {

@@ -119,9 +119,14 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
         protected string ResolvePath(string path, bool failIfNotExists = true)
         {
             PushCwd();
-            var res = pm.ResolvePath(path, failIfNotExists);
-            PopCwd(); 
-            return res;
+            try
+            {
+                return pm.ResolvePath(path, failIfNotExists);
+            }
+            finally
+            {
+                PopCwd();
+            }
         }
         /// <summary>
         /// Only one level is saved, so a second push before a pop overwrites the saved directory.

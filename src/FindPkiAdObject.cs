@@ -43,9 +43,11 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             if (MyInvocation.BoundParameters.ContainsKey("SearchBase")) searchBase = SearchBase;
             else
             {
-                // Unlike the other finders, this root DSE read is not wrapped in
-                // query.TryFunction.
-                var rootDse = ad.GetAdRootDse();
+                var rootDse = query.TryFunction(() => ad.GetAdRootDse());
+                if (rootDse == null)
+                {
+                    return;
+                }
                 searchBase = rootDse["defaultnamingcontext"].Value;
             }
             
@@ -58,7 +60,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             // Only requested properties are added; otherwise the query keeps its own default
             // attribute list.
             if (Properties != null) AddUserProperties(q, Properties);
-            var objects = ad.FindAdObject(q);
+            var objects = query.TryFunction(() => ad.FindAdObject(q));
             // Each result is written through its own Write call.
             foreach (var o in objects)
                 Write(() => o.ToPsObject());

@@ -36,6 +36,10 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             // The root DSE is read only to check that the configuration naming context exists; the
             // search itself is rooted at the PKI OID container.
             var rootDse = query.TryFunction(() => ad.GetAdRootDse());
+            if (rootDse == null)
+            {
+                return;
+            }
             if (!rootDse.ContainsKey("configurationnamingcontext")) l.ErrTerminate("Could not determine default naming context");
             var configurationNc = rootDse["configurationnamingcontext"].Value;
             var LdapFilter = "(objectClass=msPKI-Enterprise-Oid)";

@@ -37,6 +37,10 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             if (!MyInvocation.BoundParameters.ContainsKey("SearchBase"))
             {
                 var rootDse = query.TryFunction(() => ad.GetAdRootDse());
+                if (rootDse == null)
+                {
+                    return;
+                }
                 if (!rootDse.ContainsKey("defaultnamingcontext")) l.ErrTerminate("Could not determine default naming context");
                 SearchBase = rootDse["defaultnamingcontext"].Value;
             }

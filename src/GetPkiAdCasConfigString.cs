@@ -71,6 +71,10 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                 // one array.
                 WriteObject(pm.GetAdDiscovery(true).getAdCasConfigString(), true);
             }
+            catch (PipelineStoppedException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 // Failures become warnings, so the cmdlet ends without output instead of throwing.

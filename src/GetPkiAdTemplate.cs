@@ -97,9 +97,11 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                     return;
                 }
 
+            } catch (PipelineStoppedException) {
+                throw;
             } catch (Exception ex) {
                 // Errors, including a malformed OID, are reported as warnings and produce no
-                // output.
+                // output; a stopped pipeline still ends the command.
                 l.ExceptionWarn(ex, "Error getting AD templates: " + ex.Message);
             }
         }

@@ -11,7 +11,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
     /// </summary>
     internal class QueryHelper<T> where T : class
     {
-        static PsLogHandler l;
+        PsLogHandler l;
 
         public T TryFunction(Func<T> expr)
         {

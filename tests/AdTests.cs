@@ -23,6 +23,13 @@ namespace pelvilia.cylarex.pkiclient.ps.Tests
             var e = Ps.Run("Get-ZPkiAdRootDse -DomainController nosuch.corp.example");
             Assert.Empty(e.Out);
             Assert.Contains(e.Errors, x => x.Contains("Cannot connect to domain controller nosuch.corp.example"));
+            foreach (var finder in new[] { "Find-ZPkiAdObject -LdapFilter '(cn=CorpUser)'", "Find-ZPkiAdUser -Name ander", "Find-ZPkiAdOid" })
+            {
+                e = Ps.Run(finder + " -DomainController nosuch.corp.example");
+                Assert.Empty(e.Out);
+                Assert.Single(e.Errors);
+                Assert.StartsWith("Connection error: Cannot connect to domain controller nosuch.corp.example", e.Errors[0]);
+            }
             e = Ps.Run("Get-ZPkiAdDomain -Domain nosuch.example");
             Assert.Contains(e.Errors, x => x.Contains("No domain controller found in DNS for domain nosuch.example"));
         }

@@ -145,11 +145,11 @@ namespace pelvilia.cylarex.pkiclient.ps
             StackFrame sf = null;
             if (st != null)
                 sf = st.GetFrame(0);
-            // Without file and line info the frame formats as ": 0" (empty name, line 0), and the
-            // location suffix is dropped.
+            // Without a stack trace, or without file and line info (the frame then formats as
+            // ": 0"), the location suffix is dropped.
             if (sf != null)
                 fn = string.Format("{0}: {1}", st.GetFrame(0).GetFileName(), st.GetFrame(0).GetFileLineNumber());
-            if (fn != ": 0")
+            if (fn != "" && fn != ": 0")
                 fn = " at: " + fn;
             else
                 fn = "";
