@@ -39,9 +39,9 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             // that Trace overrides Debug.
             _verbose = MyInvocation.BoundParameters.ContainsKey("Verbose");
             if (_verbose)
-                l.Level = LogLevel.Debug;
+                l.Level = LogLevel.debug;
             if (_extraverbose)
-                l.Level = LogLevel.Trace;
+                l.Level = LogLevel.trace;
             Dbg.log.Trace("BasePsCmdlet.BeginProcessing()");
             pm = PkiManager.GetManager();
 			// Target settings are cleared on the manager. AdPsCmdlet applies its own settings

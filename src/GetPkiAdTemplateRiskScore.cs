@@ -56,7 +56,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
         {
             // Dbg.log is shared, so it is pointed at this cmdlet's handler before each stage.
             Dbg.log = l;
-            if (ExtraVerbose) l.Level = LogLevel.Debug;
+            if (ExtraVerbose) l.Level = LogLevel.debug;
             pm = pelvilia.cylarex.pkilib.PkiManager.GetManager();
             pm.UseAdRpc = Rpc;
             // These are reset first so that settings left on the shared manager from earlier runs

@@ -56,7 +56,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             {
                 // Full exception detail is logged only below Warning level. Otherwise only the
                 // message is logged.
-                if (l.Level < LogLevel.Warning)
+                if (l.Level < LogLevel.warn)
                     l.Exception(ex, "Error: " + ex.Message);
                 else
                     l.Err(ex.Message);
@@ -103,7 +103,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             }
             catch (Exception ex)
             {
-                if (l.Level < LogLevel.Warning)
+                if (l.Level < LogLevel.warn)
                     l.Exception(ex, "Error: " + ex.Message);
                 else
                     l.Err(ex.Message);

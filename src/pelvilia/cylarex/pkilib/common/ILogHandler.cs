@@ -21,7 +21,7 @@ namespace pelvilia.cylarex.pkilib.common
     }
 
     /// <summary>
-    /// Levels in ascending order; the capitalised names are aliases of the same values.
+    /// Levels in ascending order.
     /// </summary>
     public enum LogLevel
     {
@@ -29,9 +29,5 @@ namespace pelvilia.cylarex.pkilib.common
         debug = 1,
         info = 2,
         warn = 3,
-        Trace = trace,
-        Debug = debug,
-        Info = info,
-        Warning = warn,
     }
 }
