@@ -31,18 +31,17 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             Write(() =>
             {
                 // Both values stay null for GlobalSearch, so every location and store is searched.
-                StoreLocation? l = null;
-                StoreName? n = null;
+                StoreLocation? location = null;
+                StoreName? storeName = null;
                 if (!MyInvocation.BoundParameters.ContainsKey("GlobalSearch"))
                 {
                     // Defaults are CurrentUser and My when the SpecificSearch options are left
                     // out.
-                    l = Store ?? StoreLocation.CurrentUser;
-                    n = StoreName ?? System.Security.Cryptography.X509Certificates.StoreName.My;
+                    location = Store ?? StoreLocation.CurrentUser;
+                    storeName = StoreName ?? System.Security.Cryptography.X509Certificates.StoreName.My;
                 }
-                // this.l is needed because the local l hides the logger.
-                this.l.Debug($"Searching {l}\\{n} for {SearchFor}");
-                return WindowsCertificate.FindCertificate(SearchFor, l, n);
+                l.Debug($"Searching {location}\\{storeName} for {SearchFor}");
+                return WindowsCertificate.FindCertificate(SearchFor, location, storeName);
             }, true);
         }
     }

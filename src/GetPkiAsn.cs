@@ -98,12 +98,12 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                     Dbg.log.Debug("Read base64 file data");
                     string[] lines = System.IO.File.ReadAllLines(filepath);
                     StringBuilder sb = new StringBuilder();
-                    foreach(string l in lines)
+                    foreach(string line in lines)
                     {
-                        string _tmp = l.Trim();
+                        string trimmed = line.Trim();
                         // Lines starting with a dash are PEM armor such as BEGIN/END markers and
                         // are dropped, so only the base64 body is decoded.
-                        if (!_tmp.StartsWith("-")) sb.Append(_tmp);
+                        if (!trimmed.StartsWith("-")) sb.Append(trimmed);
                     }
                     this.data = Convert.FromBase64String(sb.ToString());
                 }

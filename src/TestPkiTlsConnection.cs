@@ -47,11 +47,11 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                     {
                         // Only the first server certificate, usually the leaf, is saved, in DER
                         // form.
-                        ICertificate s_cert = options.ServerCerts.First();
-                        if (s_cert.XCertificate != null)
+                        ICertificate serverCert = options.ServerCerts.First();
+                        if (serverCert.XCertificate != null)
                         {
-                            byte[] cert_data = s_cert.XCertificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert);
-                            fs.Write(cert_data, 0, cert_data.Length);
+                            byte[] certData = serverCert.XCertificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert);
+                            fs.Write(certData, 0, certData.Length);
                         }
                     }
                 }
