@@ -89,8 +89,6 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
             q.SetTable(Table);
             q.PageSize = (uint)PageSize;
 
-            // This list is never used; filters go to the query through AddRestrictions.
-            List<AdcsDbRestriction> restrictions = new List<AdcsDbRestriction>();
             if (Filters != null)
             {
                 q.ClearRestrictions();

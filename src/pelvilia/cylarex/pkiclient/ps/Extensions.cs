@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Management.Automation;
-using System.Reflection;
 using pelvilia.cylarex.pkilib.ad;
 using pelvilia.cylarex.pkilib.adcs;
 using pelvilia.cylarex.pkilib.common;
@@ -61,8 +60,6 @@ namespace pelvilia.cylarex.pkiclient.ps
 		{
 			PSObject psRes = new PSObject();
 
-			Type rowType = row.GetType();
-			PropertyInfo[] rowProps = rowType.GetProperties(BindingFlags.Instance | BindingFlags.FlattenHierarchy | BindingFlags.IgnoreCase | BindingFlags.Public);
 			PSPropertyInfo psProp = new PSNoteProperty("InnerObject", row);
 			psRes.Properties.Add(psProp);
 
