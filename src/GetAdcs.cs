@@ -67,7 +67,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
     }
 
     [Cmdlet(VerbsDiagnostic.Test, "ZPkiAdcsOnline")]
-    public class TestPkiCaOnline : BasePsCmdlet
+    public class TestPkiAdcsOnline : BasePsCmdlet
     {
         [Parameter(Mandatory = false, ValueFromPipeline = true)]
         public string ConfigString { get; set; }
