@@ -76,20 +76,20 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
         {
             List<Binding> res = new List<Binding>();
 
-            IEnumerable<IServiceInterface> bi = null;
-            IEnumerable<RpcServiceInterface> svc = null;
+            IEnumerable<IServiceInterface> staticInterfaces = null;
+            IEnumerable<RpcServiceInterface> rpcInterfaces = null;
 
             // Picks the RPC interfaces, which are queried dynamically, and the static interfaces,
             // which have fixed bindings.
             if (ServiceName == "ActiveDirectory")
             {
-                svc = WellKnownServices.ActiveDirectory.RpcInterfaces;
-                bi = WellKnownServices.ActiveDirectory.StaticInterfaces;
+                rpcInterfaces = WellKnownServices.ActiveDirectory.RpcInterfaces;
+                staticInterfaces = WellKnownServices.ActiveDirectory.StaticInterfaces;
             }
             else if (ServiceName == "Adcs")
             {
-                svc = WellKnownServices.Adcs.RpcInterfaces;
-                bi = WellKnownServices.Adcs.StaticInterfaces;
+                rpcInterfaces = WellKnownServices.Adcs.RpcInterfaces;
+                staticInterfaces = WellKnownServices.Adcs.StaticInterfaces;
             }
             if (_inclRpc)
             {
@@ -109,9 +109,9 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                 {
                     // kind of invoke the endpoint mapper request manuall 
                     Dbg.log.Debug("Got Epm response.");
-                    // Dynamic bindings found for the svc interfaces go into the list ahead of the
+                    // Dynamic bindings found for the RPC interfaces go into the list ahead of the
                     // static ones.
-                    IEnumerable<RpcServiceInterface> epmRes = RpcEpMapperClient.QueryEpmWithInterface(QueryRpcServer, svc);
+                    IEnumerable<RpcServiceInterface> epmRes = RpcEpMapperClient.QueryEpmWithInterface(QueryRpcServer, rpcInterfaces);
                     foreach (Binding b in epmRes.SelectMany(si => si.Bindings))
                     {
                         res.Add(b);
@@ -120,7 +120,7 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
                 }
             }
             // no test for udp/np. 
-            foreach (Binding b in bi.SelectMany(si => si.Bindings))
+            foreach (Binding b in staticInterfaces.SelectMany(si => si.Bindings))
                 res.Add(b);
 
             // Respect the protocol/port flags the pased

@@ -21,8 +21,6 @@ namespace pelvilia.cylarex.pkiclient.ps.commands
         [Parameter(Mandatory = false, HelpMessage = "Computer to try connecting to. Required if Bindings do not have a hostname set. Overrides value from Binding.", ParameterSetName = "MultipleBindings")]
         public string Computer { get; set; }
 
-        private List<Binding> _bnds = new List<Binding>();
-
         protected override void ProcessRecord()
         {
             if (ParameterSetName == "SingleBinding")
